@@ -1,0 +1,294 @@
+using Microsoft.CSharp.RuntimeBinder;
+using Server.Management;
+using Server.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Web;
+using System.Web.Mvc;
+
+namespace Server.Areas
+{
+    public class BackupController : Controller
+    {
+        /// <summary>
+        /// Only a session holding a UserAdmin counts as logged in. Every action redirects to Home
+        /// when this check fails.
+        /// </summary>
+        private bool VerigyLogin()
+        {
+            if (!(Session["user"] is UserAdmin))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public int duplicatetest(UserResident temp) {
+
+            IEnumerable<UserResident> userResidents = DataManagement.GetResidents();
+            if (userResidents.First().FirstName.Equals("Alex"))
+            {
+                return 1;
+            }
+            return 0;
+        }
+
+        public ActionResult Index()
+        {
+            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            ViewBag.SystemConfig = DataManagement.SYSTEMCONFIG;
+            return View();
+        }
+
+        public ActionResult Sample()
+        {
+            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            // The embedded template text is encoded with the server's default code page, the same
+            // encoding that Export uses.
+            return (ActionResult)File(global::System.Text.Encoding.Default.GetBytes(global::Server.Properties.Resources.ConciergeConfig), "text/plain", "GA Concierge Template.txt");
+        }
+
+        public ActionResult Export()
+        {
+            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            UserAdmin user = Session["user"] as UserAdmin;
+            LogManagement.Create(LogType.General, "Data Export Request", user.ToString(), user);
+            string text = BackupManagement.Export();
+            string text2 = "C:\\inetpub\\autop\\Export\\";
+            if (!global::System.IO.Directory.Exists(text2))
+            {
+                global::System.IO.Directory.CreateDirectory(text2);
+            }
+            // The second-resolution timestamp keeps file names unique across requests, except when
+            // two requests arrive within the same second, in which case the second overwrites the
+            // first.
+            string text3 = "GA Concierge " + global::System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
+            using (global::System.IO.StreamWriter streamWriter = new global::System.IO.StreamWriter(text2 + text3, false, global::System.Text.Encoding.Default))
+            {
+                streamWriter.Write(text);
+                streamWriter.Flush();
+                streamWriter.Close();
+            }
+            return File(text2 + text3, "text/plain", text3);
+        }
+
+        public ActionResult Import(HttpPostedFileBase file, bool check_remove)
+        {
+            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            UserAdmin user = Session["user"] as UserAdmin;
+            LogManagement.Create(LogType.General, "Data Import Request", user.ToString(), user);
+            if (file != null && file.ContentLength > 0)
+            {
+                // A backup is produced before the data is replaced. The returned text is not
+                // written anywhere here.
+                BackupManagement.Export();
+                string text = "C:\\inetpub\\autop\\Import\\";
+                if (!global::System.IO.Directory.Exists(text))
+                {
+                    global::System.IO.Directory.CreateDirectory(text);
+                }
+                string text2 = "GA Concierge " + global::System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
+                file.SaveAs(text + text2);
+                try
+                {
+                    BackupManagement.Import(text + text2, check_remove);
+                    // After a successful import, the error report left by the import routine is
+                    // shown. A thrown exception shows its message instead.
+                    ViewBag.ImportError = BackupManagement.LastErrorReport;
+                }
+                catch (Exception ex)
+                {
+                    ViewBag.ImportError = ex.Message;
+                }
+            }
+            return View("Index");
+        }
+
+        public ActionResult ImportResidentData(HttpPostedFileBase file, bool check_remove)
+        {
+            bool check_Remove = check_remove;
+            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            UserAdmin user = Session["user"] as UserAdmin;
+            LogManagement.Create(LogType.General, "Resident Data Import Request", user.ToString(), user);
+            if (file != null && file.ContentLength > 0)
+            {
+                // A backup is produced before residents are loaded or removed. The returned text
+                // is not written anywhere here.
+                BackupManagement.Export();
+                string folder = "C:\\inetpub\\autop\\Import\\";
+                if (!global::System.IO.Directory.Exists(folder))
+                {
+                    global::System.IO.Directory.CreateDirectory(folder);
+                }
+                string fileName = "GA Resident " + global::System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".xlsx";
+                file.SaveAs(folder + fileName);
+                Microsoft.Office.Interop.Excel.Application application;
+                Microsoft.Office.Interop.Excel.Workbook workbook = (application = new Microsoft.Office.Interop.Excel.Application()).Workbooks.Open(folder + fileName);
+                Microsoft.Office.Interop.Excel._Worksheet worksheet = workbook.Sheets[1];
+                Microsoft.Office.Interop.Excel.Range usedRange = worksheet.UsedRange;
+                int count = usedRange.Rows.Count;
+                int columnCount = usedRange.Columns.Count;
+                UserResident resident = BaseObj.NewInstance<UserResident>();
+                if (check_Remove)
+                {
+                    // When check_remove is set, all residents are removed before the sheet is
+                    // read. A sheet that then fails partway through leaves the resident table only
+                    // partly reloaded.
+                    DataManagement.truncate(resident);
+                }
+
+                // Data rows start at row 3. Row 3 is also read as the header row, so the header
+                // line itself is processed as a resident row as well.
+                for (int i = 3; i <= count; i++)
+                {
+                    string title = null;
+                    string firstName = null;
+                    string lastName = null;
+                    string _flat = null;
+                    string floor = null;
+                    string fullName = null;
+                    string phone = null;
+                    string tenancyStartDate = null;
+                    string relationship = null;
+                    for (int j = 2; j <= columnCount; j++)
+                    {
+                        if (usedRange.Cells[i, j] != null)
+                        {
+                            string cellValue = (usedRange.Cells[i, j]).Value2 != null ? (usedRange.Cells[i, j]).Value2.ToString() : string.Empty;
+                            // Headers are read from row 3 of the used range, so a cell in row 3
+                            // that is empty throws here. Columns whose header matches no case are
+                            // ignored.
+                            string header = usedRange.Cells[3, j].Value2.ToString();
+
+                            switch (header)
+                            {
+                                case "Full Address":
+                                    // An address such as "12 Ground Floor, Woodland" gives flat
+                                    // "Flat 12" and floor "Ground Floor": the first word before
+                                    // the comma is the flat number, and the remaining words are
+                                    // rejoined with single spaces. With no comma, flat and floor
+                                    // both stay null.
+                                    string[] addressComponents = cellValue.Split(',');
+
+                                    if (addressComponents.Length > 1)
+                                    {
+                                        string[] subcomponents = addressComponents[0].Split(' ');
+                                        _flat = subcomponents[0];
+                                        _flat = "Flat " + _flat;
+
+                                        for(int k = 1; k < subcomponents.Length; k++) 
+                                        {
+                                            floor += subcomponents[k];
+                                            if (k != subcomponents.Length - 1) {
+                                                floor += " ";
+                                            } 
+                                        }
+                                    }
+                                    break;
+
+                                case "Contact Value":
+                                    phone = cellValue;
+                                    break;
+
+                                case "Full Name":
+                                    fullName = cellValue;
+                                    break;
+
+                                case "Tenancy Start Date":
+                                    tenancyStartDate = cellValue;
+                                    break;
+
+                                case "Relationship to Head of Household":
+                                    relationship = cellValue;
+                                    break;
+                            }
+                        }
+                    }
+
+                    string apartment = "Woodland";
+                    // Throws if the row had no "Full Name" column, because fullName is still null.
+                    // Empty entries from repeated spaces are skipped, so "Mr  John Smith" gives
+                    // title "Mr", first name "John" and last name "Smith". With fewer than three
+                    // words, title, first name and last name stay null. Words after the third are
+                    // dropped.
+                    string[] array = fullName.Split(' ');
+                    if (array.Length > 2) {
+                        int num = 0;
+                        for (int j = 0; j < array.Length; j++)
+                        {
+                            if (!array[j].Equals(""))
+                            {
+                                if (num == 0)
+                                {
+                                    title = array[j];
+                                }
+
+                                if (num == 1)
+                                {
+                                    firstName = array[j];
+                                }
+
+                                if (num == 2)
+                                {
+                                    lastName = array[j];
+                                }
+                                num++;
+                            }
+                        }
+                    }
+
+                    // Flats are looked up by floor within the fixed apartment and then matched on
+                    // the exact "Flat N" name. If none matches, the row is skipped without any
+                    // report.
+                    IEnumerable<Flat> flats = from x in DataManagement.GetFlat(apartment, floor, null, null)
+                                              where x.Name.Equals(_flat)
+                                              select x;
+                    IEnumerable<UserResident> residents = DataManagement.GetResidents();
+                    // A row is treated as a known resident when its full-name text equals the
+                    // ToString of an existing resident, so the comparison is exact and
+                    // case-sensitive. The resident list is reloaded for every row, which means
+                    // residents added earlier in the same file are also matched.
+                    bool flag = System.Linq.Enumerable.Cast<UserResident>(residents).ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
+                    if (!flag && flats.Count() > 0)
+                    {
+                        UserResident newUser = BaseObj.NewInstance<UserResident>();
+                        newUser.Title = title;
+                        newUser.FirstName = firstName;
+                        // The tenancy start cell holds an Excel serial date (an OLE Automation
+                        // date), which is converted here. A blank or non-numeric cell makes
+                        // double.Parse throw, and that aborts the whole import and skips the Excel
+                        // cleanup below. The date is stored through SetBrithDay.
+                        DateTime dateTime = DateTime.FromOADate(double.Parse(tenancyStartDate));
+                        newUser.SetBrithDay(dateTime);
+                        newUser.LastName = lastName;
+                        newUser.FlatGUID = flats.First().UUID;
+                        newUser.Phone = phone;
+                        newUser.Note1 = relationship;
+                        // A failure while adding or notifying is swallowed, so one bad row does
+                        // not stop the rest of the import.
+                        try
+                        {
+                            ClientManagement.NotifyMsgInsert(DataManagement.AddModel(newUser), null);
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+                // The COM objects are released in reverse order of acquisition and Excel is quit.
+                // If this step is skipped, an Excel process stays running on the server.
+                Marshal.ReleaseComObject(usedRange);
+                Marshal.ReleaseComObject(worksheet);
+                ((Microsoft.Office.Interop.Excel._Workbook)workbook).Close(Missing.Value, Missing.Value, Missing.Value);
+                Marshal.ReleaseComObject(workbook);
+                application.Quit();
+                Marshal.ReleaseComObject(application);
+            }
+            return View("Index");
+        }
+
+    }
+}
