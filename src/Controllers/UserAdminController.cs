@@ -48,11 +48,11 @@ namespace Server.Controllers
                 SendError(HttpStatusCode.NotFound, "request failed, resident does not exit.");
             }
 
-            UserResident resident = DataManagement.RESIDENTS[admin.GetGUID()];
+            UserAdmin updated = DataManagement.ADMINS[admin.GetGUID()];
 
             if(DataManagement.UpdateAdmin(admin))
             {
-                ClientManagement.NotifyMsgUpdate(resident, client);
+                ClientManagement.NotifyMsgUpdate(updated, client);
             }
             else
             {

@@ -1360,7 +1360,7 @@ namespace Server.Management
                 // away.
                 model.RemoveDeviceMulticast();
                 model.RemoveTheObj();
-                if (model.IsCallFeatureEnabled()) { messageGroupListSIP.Remove(model.GetCallNumber()); }
+                UnlinkModel(model);
 
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("Group {0} Removed", model.ToString()), "", model);
                 return model;
@@ -2330,10 +2330,6 @@ namespace Server.Management
 
 
         #region "SERVICE PERSONS"
-        /// <summary>
-        /// Service staff are not put into serviceListUUID here, so until the next start GetService
-        /// and fob validation do not see a newly added person.
-        /// </summary>
         public static UserService AddModel(UserService model)
         {
             model = IsModelValid(model);
@@ -2341,6 +2337,7 @@ namespace Server.Management
             try
             {
                 model.CreateTheObj();
+                LinkModel(model);
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("New service person {0} successfully", model.ToString()), "", model);
                 return model;
             }
@@ -2380,6 +2377,7 @@ namespace Server.Management
             try
             {
                 model.RemoveTheObj();
+                UnlinkModel(model);
                 Fob fob = model.GetFob();
                 if (fob != null) { RemoveModel(fob); }
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("Service person {0} removed successfully", model.ToString()), "", model);

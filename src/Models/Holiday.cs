@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using Server.Management;
-using Server.Models.SIP;
 
 namespace Server.Models
 {

@@ -139,6 +139,7 @@ namespace Server.Models
         Paging = 1,
         Multicast_Paging = 2,
         Ring_All = 3,
+        Disabled = 4,
     }
     public enum DeviceType
     {
