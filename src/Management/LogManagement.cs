@@ -95,7 +95,7 @@ namespace Server.Management
                             foreach (PropertyInfo p in typeof(Log).GetProperties())
                             {
                                 object value = rd[p.Name];
-                                p.SetValue(log, p.PropertyType == typeof(LogType) ? Enum.ToObject(typeof(LogType), value) : value);
+                                p.SetValue(log, value is DBNull ? null : p.PropertyType == typeof(LogType) ? Enum.ToObject(typeof(LogType), value) : value);
                             }
                             logs.Add(log);
                         }

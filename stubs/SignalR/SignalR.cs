@@ -220,7 +220,8 @@ namespace Microsoft.AspNet.SignalR
         private static Hub CreateHub(HttpContext context, string id)
         {
             string name = context.Request.QueryString["hub"];
-            Type type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+            // The hubs are looked for in the application's own assembly, the one Global.asax inherits from.
+            Type type = context.ApplicationInstance.GetType().BaseType.Assembly.GetTypes()
                 .First(t => t.IsSubclassOf(typeof(Hub)) && t.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             Hub hub = (Hub)Activator.CreateInstance(type);
             hub.Context = new HubCallerContext
