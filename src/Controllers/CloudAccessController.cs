@@ -15,7 +15,7 @@ namespace Server.Controllers
     public class CloudAccessController : AuthBase
     {
         //invoke by cloud access manager
-        public async void Post()
+        public async System.Threading.Tasks.Task Post()
         {
             try
             {
@@ -74,6 +74,7 @@ namespace Server.Controllers
                 HttpContext.Current.Response.AddHeader("Content-Type", "text/html");
                 HttpContext.Current.Response.AddHeader("Content-Length", responsestr.Length.ToString());
                 HttpContext.Current.Response.Write(responsestr);
+                HttpContext.Current.Response.Flush();
             }
             catch (Exception e)
             {

@@ -14,7 +14,7 @@ namespace Server.Controllers
 {
     public class CloudAccessStatusController : AuthBase
     {
-        public async void Post()
+        public async System.Threading.Tasks.Task Post()
         {
             try
             {
@@ -50,6 +50,7 @@ namespace Server.Controllers
                 HttpContext.Current.Response.AddHeader("Content-Type", "text/html");
                 HttpContext.Current.Response.AddHeader("Content-Length", response.Length.ToString());
                 HttpContext.Current.Response.Write(response);
+                HttpContext.Current.Response.Flush();
 
                 ThreadPool.QueueUserWorkItem(new WaitCallback(CloudAccessStatusWorkThread), control);
             }
