@@ -10,10 +10,10 @@ mkdir -p "$run"
 
 dotnet build "$root/src/Server.csproj" -nologo -v q
 
-if ! mysqladmin ping --silent 2>/dev/null; then
+if ! mysqladmin ping --silent >/dev/null 2>&1; then
     mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
     (mysqld_safe --user=mysql >"$run/mariadb.log" 2>&1 &)
-    for _ in $(seq 60); do mysqladmin ping --silent 2>/dev/null && break; sleep 1; done
+    for _ in $(seq 60); do mysqladmin ping --silent >/dev/null 2>&1 && break; sleep 1; done
 fi
 mysql -e "CREATE DATABASE IF NOT EXISTS concierge;
     CREATE USER IF NOT EXISTS 'concierge'@'127.0.0.1' IDENTIFIED BY 'concierge';
