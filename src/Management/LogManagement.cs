@@ -37,11 +37,7 @@ namespace Server.Management
 
         public static ICollection<Log> Retrieve(DateTime from, DateTime to, LogType type, int limit)
         {
-            return Select("TimeTick >= @from AND TimeTick <= @to", type, limit, cmd =>
-            {
-                cmd.Parameters.AddWithValue("@from", new Log(type, from, null, null).TimeTick);
-                cmd.Parameters.AddWithValue("@to", new Log(type, to, null, null).TimeTick);
-            });
+            return Select("TimeTick >= @from AND TimeTick <= @to", type, limit, cmd => Period(cmd, from, to));
         }
 
         public static ICollection<Log> Retrieve(BaseObj obj, DateTime from, DateTime to, LogType type, int limit)
@@ -53,8 +49,7 @@ namespace Server.Management
             }
             return Select("TimeTick >= @from AND TimeTick <= @to AND " + column.Name + " = @id", type, limit, cmd =>
             {
-                cmd.Parameters.AddWithValue("@from", new Log(type, from, null, null).TimeTick);
-                cmd.Parameters.AddWithValue("@to", new Log(type, to, null, null).TimeTick);
+                Period(cmd, from, to);
                 cmd.Parameters.AddWithValue("@id", obj.GetGUID());
             });
         }
@@ -62,6 +57,15 @@ namespace Server.Management
         public static ICollection<Log> RetrieveRecentFob(string fobID, int limit)
         {
             return Select("FobID = @id", LogType.All, limit, cmd => cmd.Parameters.AddWithValue("@id", fobID));
+        }
+
+        /// <summary>
+        /// The range as TimeTick values, converted the way a Log converts its own time.
+        /// </summary>
+        private static void Period(MySqlCommand cmd, DateTime from, DateTime to)
+        {
+            cmd.Parameters.AddWithValue("@from", new Log(LogType.All, from, null, null).TimeTick);
+            cmd.Parameters.AddWithValue("@to", new Log(LogType.All, to, null, null).TimeTick);
         }
 
         private static PropertyInfo IDColumn(BaseObj obj)
