@@ -40,13 +40,14 @@ namespace Server.Tests
         public async Task FlatsAreListedFoundChangedAndRemoved_WithTheirExtension()
         {
             var client = await Api.SignOn();
-            var flat = await client.Flat();
+            string building = Api.Unique("Block ");
+            var flat = await client.Flat(building: building);
             string id = Qs(flat, "UUID"), call = Qs(flat["SipAccount"].AsObject(), "SipCallID");
             var pbx = await Api.Eventually(Api.Pbx, p => p["extensions"][call] != null);
             Assert.Equal(Qs(flat, "Name"), (string)pbx["extensions"][call]["firstname"]);
 
             Assert.Contains((await client.Get("api/Flat")).AsArray(), f => (string)f["UUID"] == id);
-            Assert.Contains((await client.Get($"api/Flat?estate=Estate T&building=Block T&floor=Floor T&search={Qs(flat, "Name")}")).AsArray(), f => (string)f["UUID"] == id);
+            Assert.Contains((await client.Get($"api/Flat?estate=Estate T&building={building}&floor=Floor T&search={Qs(flat, "Name")}")).AsArray(), f => (string)f["UUID"] == id);
             Assert.Equal(id, (string)(await client.Get("api/Flat/" + id))["UUID"]);
 
             string newCall = Api.Unique("1");
