@@ -93,8 +93,9 @@ namespace Server.Tests
         public async Task PingListsTheWatchedServices()
         {
             var client = await Api.SignOn();
-            var names = (await client.Get("api/Ping")).AsArray().Select(s => (string)s["Name"]);
-            Assert.Equal(new[] { "MySQL", "PBX" }, names);
+            var services = (await client.Get("api/Ping")).AsArray();
+            Assert.Equal(new[] { "MySQL", "PBX" }, services.Select(s => (string)s["Name"]));
+            Assert.All(services, s => Assert.True((bool)s["Status"]));
         }
 
         [Fact]
