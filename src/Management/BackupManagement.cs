@@ -527,6 +527,7 @@ namespace Server.Management
                 }
             }
             dp.Timeout = 120;
+            dp.UnlockTimeout = 5;
             DataManagement.AddModel(dp);
             //通知所有客户端有新数据
             ClientManagement.NotifyMsgInsert(dp, null); //发送给其他终端

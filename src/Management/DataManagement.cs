@@ -1125,7 +1125,7 @@ namespace Server.Management
         }
 
         /// <summary>
-        /// Only the stored fob's fields change on update. The fob-ID index and the user link are
+        /// Only the stored fob's fields and its fob-ID index change on update. The user link is
         /// not refreshed here.
         /// </summary>
         public static Fob UpdateModel(Fob model)
@@ -1134,7 +1134,9 @@ namespace Server.Management
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
+                fobListID.Remove(dbmodel.AccessID);
                 dbmodel.UpdateTheObj(model);
+                fobListID.Add(dbmodel.AccessID, dbmodel);
                 LogManagement.Create(LogType.FobInfo, String.Format("Access Fob {0} updated successfully", dbmodel.ToString()), "", dbmodel);
                 return dbmodel;
             }
@@ -1283,10 +1285,8 @@ namespace Server.Management
         {
             fobListUUID.Remove(model.UUID);
             fobListID.Remove(model.AccessID);
-            // LinkUser(null) runs before model.User is read. If User comes from that link, the
-            // user-side UnlinkFob below is skipped.
-            model.LinkUser(null);
             if (model.User != null) { model.User.UnlinkFob(); }
+            model.LinkUser(null);
         }
 
         /// <summary>
@@ -1313,6 +1313,7 @@ namespace Server.Management
             {
                 model.CreateTheObj();
                 LinkModel(model);
+                model.PushSIPAccount();
                 model.UpdateDeviceMulticast();
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("New group {0} added successfully", model.ToString()), "", model);
                 return model;
@@ -1337,6 +1338,7 @@ namespace Server.Management
                 UnlinkModel(dbmodel);
                 dbmodel.UpdateTheObj(model);
                 LinkModel(dbmodel);
+                dbmodel.PushSIPAccount();
                 dbmodel.UpdateDeviceMulticast();
 
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("Group {0} Updated", dbmodel.ToString()), "", dbmodel);
@@ -1356,11 +1358,11 @@ namespace Server.Management
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
-                // Devices are told to drop the multicast settings before the stored record goes
-                // away.
+                // The group leaves the register before devices are told to drop its multicast
+                // settings, and before the stored record goes away.
+                UnlinkModel(model);
                 model.RemoveDeviceMulticast();
                 model.RemoveTheObj();
-                UnlinkModel(model);
 
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("Group {0} Removed", model.ToString()), "", model);
                 return model;
@@ -2285,7 +2287,7 @@ namespace Server.Management
                     flatlist.AddLast(flat);
                     continue;
                 }
-                if (flat.GetNote1().ToLower().Contains(search))
+                if (flat.GetNote1() != null && flat.GetNote1().ToLower().Contains(search))
                 {
                     flatlist.AddLast(flat);
                     continue;
@@ -2305,7 +2307,7 @@ namespace Server.Management
                         flatlist.AddLast(flat);
                         break;
                     }
-                    if (res.GetVehicleReg().ToLower().Contains(search))
+                    if (res.GetVehicleReg() != null && res.GetVehicleReg().ToLower().Contains(search))
                     {
                         flatlist.AddLast(flat);
                         break;
@@ -2668,6 +2670,7 @@ namespace Server.Management
         public static void truncate(UserResident model)
         {
             model.truncatetable();
+            foreach (UserResident user in residentListUUID.Values.ToList()) { UnlinkModel(user); }
 
         }
 
@@ -2707,9 +2710,9 @@ namespace Server.Management
                 if (user.GetLastName().ToLower().Contains(search)) { users.AddLast(user); continue; }
                 if (user.GetFirstName().ToLower().Contains(search)) { users.AddLast(user); continue; }
                 if (user.GetAge().ToString().Contains(search)) { users.AddLast(user); continue; }
-                if (user.GetVehicleReg().ToLower().Contains(search)) { users.AddLast(user); continue; }
-                if (user.GetNote1().ToLower().Contains(search)) { users.AddLast(user); continue; }
-                if (user.GetEmail().ToLower().Contains(search)) { users.AddLast(user); continue; }
+                if (user.GetVehicleReg() != null && user.GetVehicleReg().ToLower().Contains(search)) { users.AddLast(user); continue; }
+                if (user.GetNote1() != null && user.GetNote1().ToLower().Contains(search)) { users.AddLast(user); continue; }
+                if (user.GetEmail() != null && user.GetEmail().ToLower().Contains(search)) { users.AddLast(user); continue; }
                 if (user.GetFlat().GetName().ToLower().Contains(search)) { users.AddLast(user); continue; }
                 if (user.GetFob() != null && user.GetFob().AccessID.Contains(search)) { users.AddLast(user); continue; }
             }

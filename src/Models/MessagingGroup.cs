@@ -222,21 +222,14 @@ namespace Server.Models
         #endregion
 
         #region Override
-        public override void CreateTheObj()
-        {
-            base.CreateTheObj();
-            PushSIPAccount();
-        }
-
         /// <summary>
-        /// Clears membership first so the base copy rebuilds it from the incoming object, then
-        /// re-registers the group with the telephony service.
+        /// Clears membership first so the base copy rebuilds it from the incoming object. The
+        /// group is re-registered with the telephony service once it is linked again.
         /// </summary>
         public override void UpdateTheObj(BaseObj obj)
         {
             Reset();
             base.UpdateTheObj(obj);
-            PushSIPAccount();
         }
 
         /// <summary>

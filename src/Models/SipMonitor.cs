@@ -93,6 +93,11 @@ namespace Server.Models
             }
         }
 
+        public override string ToString()
+        {
+            return string.Format("{0}@{1}", type, Network?.IP);
+        }
+
         protected virtual string ConfigQuery()
         {
             return string.Format("sip_callid={0}&sip_username={1}&sip_password={2}&sip_server={3}&sip_server1={4}&ntp={5}",

@@ -31,6 +31,9 @@ namespace Server.Tests
             });
         }
 
+        private static IEnumerable<string> Configs(JsonArray requests) =>
+            requests.Where(r => (string)r["path"] == "/cgi-bin/config.cgi").Select(r => (string)r["body"]);
+
         private static async Task<JsonArray> Wait(string ip, string path)
         {
             return await Api.Eventually(() => Api.DeviceRequests(ip), r => r.Any(x => ((string)x["path"]).StartsWith(path)));
@@ -47,6 +50,9 @@ namespace Server.Tests
             Assert.Equal(Qs(flat, "Name"), (string)pbx["extensions"][call]["firstname"]);
 
             Assert.Contains((await client.Get("api/Flat")).AsArray(), f => (string)f["UUID"] == id);
+            // A flat with no note, whose resident has no vehicle, as the imports make them.
+            var bare = await client.Add("Flat", new JsonObject { ["Estate"] = "Estate T", ["Building"] = building, ["Floor"] = "Floor T", ["Name"] = Api.Unique("Flat ") });
+            await client.Add("UserResident", new JsonObject { ["FlatGUID"] = Qs(bare, "UUID"), ["FirstName"] = "Al", ["LastName"] = "Bare", ["Phone"] = "0123" });
             Assert.Contains((await client.Get($"api/Flat?estate=Estate T&building={building}&floor=Floor T&search={Qs(flat, "Name")}")).AsArray(), f => (string)f["UUID"] == id);
             Assert.Equal(id, (string)(await client.Get("api/Flat/" + id))["UUID"]);
 
@@ -148,14 +154,32 @@ namespace Server.Tests
             Assert.Equal("RingGroup", (string)group["type"]);
             Assert.Equal(Qs(flat["SipAccount"].AsObject(), "SipCallID"), (string)group["members"].AsArray().Single());
 
-            var multicast = await client.Add("MessagingGroup", new JsonObject { ["Name"] = Api.Unique("Page "), ["FlatGUID"] = new JsonArray(Qs(flat, "UUID")), ["UserGUID"] = new JsonArray(), ["IsCallEnabled"] = true, ["CallNumber"] = Api.Unique("6"), ["GroupCallType"] = 2, ["IsSelectionMode"] = true, ["MulticastAddress"] = "224.0.0.9", ["MulticastPort"] = "5000" });
-            Assert.Contains(await Wait(ip, "/cgi-bin/config.cgi"), r => ((string)r["body"]).EndsWith("&multicast=224.0.0.9:5000"));
+            // A group of picked flats reaches the phone server with its members, added and updated.
+            string pickedNum = Api.Unique("6");
+            var picked = await client.Add("MessagingGroup", new JsonObject { ["Name"] = Api.Unique("Paging "), ["FlatGUID"] = new JsonArray(Qs(flat, "UUID")), ["UserGUID"] = new JsonArray(), ["IsCallEnabled"] = true, ["CallNumber"] = pickedNum, ["GroupCallType"] = 1, ["IsSelectionMode"] = true });
+            for (int update = 0; update < 2; update++)
+            {
+                if (update == 1)
+                {
+                    picked["Name"] = Api.Unique("Paging ");
+                    Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Put, "api/MessagingGroup", picked)).StatusCode);
+                }
+                var pushed = (await Api.Eventually(Api.Pbx, p => (string)p["groups"][pickedNum]?["name"] == Qs(picked, "Name")))["groups"][pickedNum];
+                Assert.Equal(Qs(flat["SipAccount"].AsObject(), "SipCallID"), (string)pushed["members"].AsArray().Single());
+            }
+
+            var multicast = await client.Add("MessagingGroup", new JsonObject { ["Name"] = Api.Unique("Page "), ["FlatGUID"] = new JsonArray(), ["UserGUID"] = new JsonArray(), ["IsCallEnabled"] = true, ["CallNumber"] = Api.Unique("6"), ["GroupCallType"] = 2, ["Estate"] = "Estate T", ["Building"] = "Block T", ["Floor"] = floor, ["MulticastAddress"] = "224.0.0.9", ["MulticastPort"] = "5000" });
+            var configs = Configs(await Api.Eventually(() => Api.DeviceRequests(ip), r => Configs(r).LastOrDefault()?.EndsWith("&multicast=224.0.0.9:5000") == true)).ToList();
+            Assert.EndsWith("&multicast=224.0.0.9:5000", configs.Last());
+            Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Delete, "api/MessagingGroup/" + Qs(multicast, "UUID"))).StatusCode);
+            var after = Configs(await Api.Eventually(() => Api.DeviceRequests(ip), r => Configs(r).Count() > configs.Count));
+            Assert.DoesNotContain("multicast", after.Last());
 
             Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Delete, "api/MessagingGroup/" + Qs(ring, "UUID"))).StatusCode);
             Assert.Null((await Api.Eventually(Api.Pbx, p => p["groups"][num] == null))["groups"][num]);
             var listed = (await client.Get("api/MessagingGroup")).AsArray();
             Assert.DoesNotContain(listed, g => (string)g["UUID"] == Qs(ring, "UUID"));
-            Assert.Contains(listed, g => (string)g["UUID"] == Qs(multicast, "UUID"));
+            Assert.Contains(listed, g => (string)g["UUID"] == Qs(picked, "UUID"));
         }
 
         [Fact]

@@ -109,12 +109,15 @@ namespace Server.Tests
 
             string estate = Api.Unique("Estate "), name = Api.Unique("Flat "), call = Api.Unique("1");
             string file = $"Concierge.Global =\r\nConcierge.Global.Estate = {estate}\r\nConcierge.Global.Building = Block I\r\nConcierge.Global.Floor = Floor I\r\n\r\n"
-                + $"Concierge.Location = {estate},Block I,Floor I,{name}\r\nConcierge.Location.SIP = {call},pw,127.0.0.1\r\n";
+                + $"Concierge.Location = {estate},Block I,Floor I,{name}\r\nConcierge.Location.SIP = {call},pw,127.0.0.1\r\n\r\n"
+                + $"Concierge.DoorPanel = {estate},Block I,Gate I,A3\r\nConcierge.DoorPanel.Network = {Api.DeviceIP()},00:11:22:33:44:66\r\n"
+                + $"Concierge.DoorPanel.SIP = {Api.Unique("8")},pw,127.0.0.1\r\nConcierge.DoorPanel.Config = admin,pw,false,\r\n";
             var response = await Upload(browser, "Backup/Import", Encoding.UTF8.GetBytes(file), "config.txt", false);
             Assert.Contains("Data Import was successful!", await response.Content.ReadAsStringAsync());
             var imported = (await client.Get($"api/Flat?estate={estate}&building=Block I&floor=Floor I")).AsArray().Single();
             Assert.Equal(name, (string)imported["Name"]);
             Assert.Equal(call, (string)imported["SipAccount"]["SipCallID"]);
+            Assert.Equal("Gate I", (string)(await client.Get($"api/DoorPanel?estate={estate}&building=Block I")).AsArray().Single()["DeviceName"]);
         }
 
         [Fact]
@@ -152,6 +155,12 @@ namespace Server.Tests
             Assert.Equal("John", (string)resident["FirstName"]);
             Assert.Equal("0777", (string)resident["Phone"]);
             Assert.Equal("2023-03-15T00:00:00", (string)resident["Birth"]);
+
+            // Removing first takes every resident out, and the sheet's are written again.
+            await Upload(browser, "Backup/ImportResidentData", Sheet(rows), "residents.xlsx", true);
+            var left = (await client.Get("api/UserResident")).AsArray();
+            Assert.Equal(last, (string)left.Single()["LastName"]);
+            Assert.NotEqual((string)resident["UUID"], (string)left.Single()["UUID"]);
         }
 
         [Fact]

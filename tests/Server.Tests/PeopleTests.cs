@@ -30,6 +30,8 @@ namespace Server.Tests
             resident["FlatGUID"] = (string)flat["UUID"];
             await client.Add("UserResident", resident);
             string id = (string)resident["UUID"];
+            // A resident with no vehicle, email or note, as the sheet import makes them.
+            await client.Add("UserResident", new JsonObject { ["FlatGUID"] = (string)flat["UUID"], ["FirstName"] = "Al", ["LastName"] = Api.Unique("Bare") });
 
             var found = (await client.Get($"api/UserResident?estate=Estate T&building=Block T&floor=Floor T&search={resident["LastName"]}")).AsArray();
             Assert.Equal(id, (string)found.Single()["UUID"]);
@@ -82,6 +84,7 @@ namespace Server.Tests
             Assert.False((bool)(await client.Get("api/Fob/" + id))["IsFobEnabled"]);
             Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Delete, "api/Fob/" + id)).StatusCode);
             Assert.Null(await client.Get("api/Fob/" + id));
+            Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Delete, "api/UserResident/" + resident["UUID"])).StatusCode);
         }
 
         [Fact]
@@ -91,8 +94,11 @@ namespace Server.Tests
             var resident = Person("Eve");
             resident["FlatGUID"] = (string)(await client.Flat())["UUID"];
             await client.Add("UserResident", resident);
-            string accessId = Api.Unique("FOB");
-            await client.Add("Fob", new JsonObject { ["AccessID"] = accessId, ["UserGUID"] = (string)resident["UUID"], ["AccessDoorList"] = new JsonArray("door"), ["AccessTimeList"] = new JsonArray("time") });
+            string oldId = Api.Unique("FOB"), accessId = Api.Unique("FOB");
+            var renumbered = await client.Add("Fob", new JsonObject { ["AccessID"] = oldId, ["UserGUID"] = (string)resident["UUID"], ["AccessDoorList"] = new JsonArray("door"), ["AccessTimeList"] = new JsonArray("time") });
+            renumbered["AccessID"] = accessId;
+            Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Put, "api/Fob", renumbered)).StatusCode);
+            await client.Add("Fob", new JsonObject { ["AccessID"] = oldId, ["UserGUID"] = (string)resident["UUID"], ["AccessDoorList"] = new JsonArray("door"), ["AccessTimeList"] = new JsonArray("time") });
 
             var taken = new JsonObject { ["AccessID"] = accessId, ["UserGUID"] = (string)resident["UUID"], ["AccessDoorList"] = new JsonArray("door"), ["AccessTimeList"] = new JsonArray("time") };
             var noDoor = new JsonObject { ["AccessID"] = Api.Unique("FOB"), ["UserGUID"] = (string)resident["UUID"], ["AccessDoorList"] = new JsonArray(), ["AccessTimeList"] = new JsonArray("time") };
