@@ -57,7 +57,7 @@ NGINX
 nohup nginx -c "$run/nginx.conf" -p "$run" >"$run/nginx.log" 2>&1 &
 
 for _ in $(seq 180); do
-    if curl -sf -o /dev/null -H "Auth: start" http://127.0.0.1:8080/api/Auth; then
+    if curl -sf -o /dev/null http://127.0.0.1:8080/Home/Index; then
         echo "Server running on http://127.0.0.1:8080/"
         exit 0
     fi

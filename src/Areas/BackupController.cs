@@ -129,163 +129,173 @@ namespace Server.Areas
                 Microsoft.Office.Interop.Excel.Workbook workbook = (application = new Microsoft.Office.Interop.Excel.Application()).Workbooks.Open(folder + fileName);
                 Microsoft.Office.Interop.Excel._Worksheet worksheet = workbook.Sheets[1];
                 Microsoft.Office.Interop.Excel.Range usedRange = worksheet.UsedRange;
-                int count = usedRange.Rows.Count;
-                int columnCount = usedRange.Columns.Count;
-                UserResident resident = BaseObj.NewInstance<UserResident>();
-                if (check_Remove)
+                try
                 {
-                    // When check_remove is set, all residents are removed before the sheet is
-                    // read. A sheet that then fails partway through leaves the resident table only
-                    // partly reloaded.
-                    DataManagement.truncate(resident);
-                }
+                    int count = usedRange.Rows.Count;
+                    int columnCount = usedRange.Columns.Count;
+                    UserResident resident = BaseObj.NewInstance<UserResident>();
+                    // The sheet's residents are collected first. Only once every row has been read are
+                    // the residents removed (when check_remove is set) and the new ones added, so a
+                    // sheet that fails partway through leaves the stored residents as they were.
+                    List<UserResident> newUsers = new List<UserResident>();
 
-                // Data rows start at row 3. Row 3 is also read as the header row, so the header
-                // line itself is processed as a resident row as well.
-                for (int i = 3; i <= count; i++)
-                {
-                    string title = null;
-                    string firstName = null;
-                    string lastName = null;
-                    string _flat = null;
-                    string floor = null;
-                    string fullName = null;
-                    string phone = null;
-                    string tenancyStartDate = null;
-                    string relationship = null;
-                    for (int j = 2; j <= columnCount; j++)
+                    // Data rows start at row 3. Row 3 is also read as the header row, so the header
+                    // line itself is processed as a resident row as well.
+                    for (int i = 3; i <= count; i++)
                     {
-                        if (usedRange.Cells[i, j] != null)
+                        string title = null;
+                        string firstName = null;
+                        string lastName = null;
+                        string _flat = null;
+                        string floor = null;
+                        string fullName = null;
+                        string phone = null;
+                        string tenancyStartDate = null;
+                        string relationship = null;
+                        for (int j = 2; j <= columnCount; j++)
                         {
-                            string cellValue = (usedRange.Cells[i, j]).Value2 != null ? (usedRange.Cells[i, j]).Value2.ToString() : string.Empty;
-                            // Headers are read from row 3 of the used range, so a cell in row 3
-                            // that is empty throws here. Columns whose header matches no case are
-                            // ignored.
-                            string header = usedRange.Cells[3, j].Value2.ToString();
-
-                            switch (header)
+                            if (usedRange.Cells[i, j] != null)
                             {
-                                case "Full Address":
-                                    // An address such as "12 Ground Floor, Woodland" gives flat
-                                    // "Flat 12" and floor "Ground Floor": the first word before
-                                    // the comma is the flat number, and the remaining words are
-                                    // rejoined with single spaces. With no comma, flat and floor
-                                    // both stay null.
-                                    string[] addressComponents = cellValue.Split(',');
+                                string cellValue = (usedRange.Cells[i, j]).Value2 != null ? (usedRange.Cells[i, j]).Value2.ToString() : string.Empty;
+                                // Headers are read from row 3 of the used range. Columns whose header
+                                // is empty or matches no case are ignored.
+                                string header = usedRange.Cells[3, j].Value2?.ToString();
 
-                                    if (addressComponents.Length > 1)
-                                    {
-                                        string[] subcomponents = addressComponents[0].Split(' ');
-                                        _flat = subcomponents[0];
-                                        _flat = "Flat " + _flat;
+                                switch (header)
+                                {
+                                    case "Full Address":
+                                        // An address such as "12 Ground Floor, Woodland" gives flat
+                                        // "Flat 12" and floor "Ground Floor": the first word before
+                                        // the comma is the flat number, and the remaining words are
+                                        // rejoined with single spaces. With no comma, flat and floor
+                                        // both stay null.
+                                        string[] addressComponents = cellValue.Split(',');
 
-                                        for(int k = 1; k < subcomponents.Length; k++) 
+                                        if (addressComponents.Length > 1)
                                         {
-                                            floor += subcomponents[k];
-                                            if (k != subcomponents.Length - 1) {
-                                                floor += " ";
-                                            } 
+                                            string[] subcomponents = addressComponents[0].Split(' ');
+                                            _flat = subcomponents[0];
+                                            _flat = "Flat " + _flat;
+
+                                            for(int k = 1; k < subcomponents.Length; k++) 
+                                            {
+                                                floor += subcomponents[k];
+                                                if (k != subcomponents.Length - 1) {
+                                                    floor += " ";
+                                                } 
+                                            }
                                         }
-                                    }
-                                    break;
+                                        break;
 
-                                case "Contact Value":
-                                    phone = cellValue;
-                                    break;
+                                    case "Contact Value":
+                                        phone = cellValue;
+                                        break;
 
-                                case "Full Name":
-                                    fullName = cellValue;
-                                    break;
+                                    case "Full Name":
+                                        fullName = cellValue;
+                                        break;
 
-                                case "Tenancy Start Date":
-                                    tenancyStartDate = cellValue;
-                                    break;
+                                    case "Tenancy Start Date":
+                                        tenancyStartDate = cellValue;
+                                        break;
 
-                                case "Relationship to Head of Household":
-                                    relationship = cellValue;
-                                    break;
+                                    case "Relationship to Head of Household":
+                                        relationship = cellValue;
+                                        break;
+                                }
                             }
                         }
-                    }
 
-                    string apartment = "Woodland";
-                    // Throws if the row had no "Full Name" column, because fullName is still null.
-                    // Empty entries from repeated spaces are skipped, so "Mr  John Smith" gives
-                    // title "Mr", first name "John" and last name "Smith". With fewer than three
-                    // words, title, first name and last name stay null. Words after the third are
-                    // dropped.
-                    string[] array = fullName.Split(' ');
-                    if (array.Length > 2) {
-                        int num = 0;
-                        for (int j = 0; j < array.Length; j++)
-                        {
-                            if (!array[j].Equals(""))
+                        string apartment = "Woodland";
+                        // Throws if the row had no "Full Name" column, because fullName is still null.
+                        // Empty entries from repeated spaces are skipped, so "Mr  John Smith" gives
+                        // title "Mr", first name "John" and last name "Smith". With fewer than three
+                        // words, title, first name and last name stay null. Words after the third are
+                        // dropped.
+                        string[] array = fullName.Split(' ');
+                        if (array.Length > 2) {
+                            int num = 0;
+                            for (int j = 0; j < array.Length; j++)
                             {
-                                if (num == 0)
+                                if (!array[j].Equals(""))
                                 {
-                                    title = array[j];
-                                }
+                                    if (num == 0)
+                                    {
+                                        title = array[j];
+                                    }
 
-                                if (num == 1)
-                                {
-                                    firstName = array[j];
-                                }
+                                    if (num == 1)
+                                    {
+                                        firstName = array[j];
+                                    }
 
-                                if (num == 2)
-                                {
-                                    lastName = array[j];
+                                    if (num == 2)
+                                    {
+                                        lastName = array[j];
+                                    }
+                                    num++;
                                 }
-                                num++;
                             }
                         }
-                    }
 
-                    // Flats are looked up by floor within the fixed apartment and then matched on
-                    // the exact "Flat N" name. If none matches, the row is skipped without any
-                    // report.
-                    IEnumerable<Flat> flats = from x in DataManagement.GetFlat(apartment, floor, null, null)
-                                              where x.Name.Equals(_flat)
-                                              select x;
-                    IEnumerable<UserResident> residents = DataManagement.GetResidents();
-                    // A row is treated as a known resident when its full-name text equals the
-                    // ToString of an existing resident, so the comparison is exact and
-                    // case-sensitive. The resident list is reloaded for every row, which means
-                    // residents added earlier in the same file are also matched.
-                    bool flag = System.Linq.Enumerable.Cast<UserResident>(residents).ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
-                    if (!flag && flats.Count() > 0)
+                        // Flats are looked up by floor within the fixed apartment and then matched on
+                        // the exact "Flat N" name. If none matches, the row is skipped without any
+                        // report.
+                        IEnumerable<Flat> flats = from x in DataManagement.GetFlat(apartment, floor, null, null)
+                                                  where x.Name.Equals(_flat)
+                                                  select x;
+                        IEnumerable<UserResident> residents = (check_Remove ? new UserResident[0] : DataManagement.GetResidents()).Concat(newUsers);
+                        // A row is treated as a known resident when its full-name text equals the
+                        // ToString of a resident that stays or of one taken earlier from the same
+                        // file, so the comparison is exact and case-sensitive.
+                        bool flag = System.Linq.Enumerable.Cast<UserResident>(residents).ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
+                        if (!flag && flats.Count() > 0)
+                        {
+                            UserResident newUser = BaseObj.NewInstance<UserResident>();
+                            newUser.Title = title;
+                            newUser.FirstName = firstName;
+                            // The tenancy start cell holds an Excel serial date (an OLE Automation
+                            // date), which is converted here. A blank or non-numeric cell makes
+                            // double.Parse throw, and that aborts the whole import before anything is
+                            // changed. The date is stored through SetBrithDay.
+                            DateTime dateTime = DateTime.FromOADate(double.Parse(tenancyStartDate));
+                            newUser.SetBrithDay(dateTime);
+                            newUser.LastName = lastName;
+                            newUser.FlatGUID = flats.First().UUID;
+                            newUser.Phone = phone;
+                            newUser.Note1 = relationship;
+                            newUsers.Add(newUser);
+                        }
+                    }
+                    if (check_Remove)
                     {
-                        UserResident newUser = BaseObj.NewInstance<UserResident>();
-                        newUser.Title = title;
-                        newUser.FirstName = firstName;
-                        // The tenancy start cell holds an Excel serial date (an OLE Automation
-                        // date), which is converted here. A blank or non-numeric cell makes
-                        // double.Parse throw, and that aborts the whole import and skips the Excel
-                        // cleanup below. The date is stored through SetBrithDay.
-                        DateTime dateTime = DateTime.FromOADate(double.Parse(tenancyStartDate));
-                        newUser.SetBrithDay(dateTime);
-                        newUser.LastName = lastName;
-                        newUser.FlatGUID = flats.First().UUID;
-                        newUser.Phone = phone;
-                        newUser.Note1 = relationship;
-                        // A failure while adding or notifying is swallowed, so one bad row does
-                        // not stop the rest of the import.
+                        DataManagement.truncate(resident);
+                    }
+                    foreach (UserResident newUser in newUsers)
+                    {
+                        // A failure while adding or notifying does not stop the rest of the import;
+                        // it is reported on the page.
                         try
                         {
                             ClientManagement.NotifyMsgInsert(DataManagement.AddModel(newUser), null);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            ViewBag.ImportError += String.Format("{0}: {1}\r\n", newUser.ToString(), ex.Message);
                         }
                     }
                 }
-                // The COM objects are released in reverse order of acquisition and Excel is quit.
-                // If this step is skipped, an Excel process stays running on the server.
-                Marshal.ReleaseComObject(usedRange);
-                Marshal.ReleaseComObject(worksheet);
-                ((Microsoft.Office.Interop.Excel._Workbook)workbook).Close(Missing.Value, Missing.Value, Missing.Value);
-                Marshal.ReleaseComObject(workbook);
-                application.Quit();
-                Marshal.ReleaseComObject(application);
+                finally
+                {
+                    // The COM objects are released in reverse order of acquisition and Excel is quit,
+                    // even when the import fails, so no Excel process stays running on the server.
+                    Marshal.ReleaseComObject(usedRange);
+                    Marshal.ReleaseComObject(worksheet);
+                    ((Microsoft.Office.Interop.Excel._Workbook)workbook).Close(Missing.Value, Missing.Value, Missing.Value);
+                    Marshal.ReleaseComObject(workbook);
+                    application.Quit();
+                    Marshal.ReleaseComObject(application);
+                }
             }
             return View("Index");
         }

@@ -1,3 +1,5 @@
+using System.Configuration;
+using System.Net;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
@@ -11,6 +13,11 @@ namespace Server.Controllers
         public void Get()
         {
             string bioAuthKey = GetBioAuthHeader();
+            // Only a client that holds the site's client key gets a one-time code.
+            if (!bioAuthKey.Equals(ConfigurationManager.AppSettings["ClientAuthKey"]))
+            {
+                SendError(HttpStatusCode.Unauthorized, "request failed, verification failed.");
+            }
             HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Auth, OnetimeCodeManage.GenerateCode());
         }
     }

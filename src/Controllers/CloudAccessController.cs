@@ -6,6 +6,7 @@ using Server.Models.CloudAccess;
 using System;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web;
@@ -17,6 +18,8 @@ namespace Server.Controllers
         //invoke by cloud access manager
         public async System.Threading.Tasks.Task Post()
         {
+            // Taken before the await: the answer is written through it after the body is read.
+            HttpContext context = HttpContext.Current;
             try
             {
                 //verify is from AC or not
@@ -36,9 +39,24 @@ namespace Server.Controllers
                 switch (request.type)
                 {
                     case AccessType.NET_DATA_TYPE_CARD:
-                        response.AcsRes = AccessResponse.ACTION_OPEN;
-                        response.ActIndex = request.Reader;
-                        response.Time = "6";
+                        // The card opens the door of its reader only when its fob is enabled and
+                        // unexpired, lists that door, and has an access time covering this time of day.
+                        Fob fob = DataManagement.GetFobFromAccessID(request.Card);
+                        AccessDoor door = new[] { controller.Door1, controller.Door2 }.FirstOrDefault(d => d != null && d.Index.Equals(request.Reader));
+                        TimeSpan now = DateTime.Now.TimeOfDay;
+                        if (fob != null && fob.IsFobEnabled && (!fob.NeedExpireFob || fob.ValidUntil > DateTime.Now) && door != null && fob.AccessDoorList.Contains(door.UUID)
+                            && fob.AccessTimeList.Select(id => DataManagement.GetAccessTime(id)).Any(t => t != null && t.FromTime.TimeOfDay <= now && now <= t.ToTime.TimeOfDay))
+                        {
+                            response.AcsRes = AccessResponse.ACTION_OPEN;
+                            response.ActIndex = request.Reader;
+                            response.Time = "6";
+                        }
+                        else
+                        {
+                            response.AcsRes = AccessResponse.ACTION_DENY;
+                            response.ActIndex = request.Reader;
+                            response.Time = "0";
+                        }
                         break;
                     case AccessType.NET_DATA_TYPE_BUTTON:
                         if (controller.EnablePushToExit)
@@ -71,10 +89,10 @@ namespace Server.Controllers
                 string responsestr = CloudAccessAESHelper.Encrypt(JsonConvert.SerializeObject(response), controller.AES);
 
                 //response
-                HttpContext.Current.Response.AddHeader("Content-Type", "text/html");
-                HttpContext.Current.Response.AddHeader("Content-Length", responsestr.Length.ToString());
-                HttpContext.Current.Response.Write(responsestr);
-                HttpContext.Current.Response.Flush();
+                context.Response.AddHeader("Content-Type", "text/html");
+                context.Response.AddHeader("Content-Length", responsestr.Length.ToString());
+                context.Response.Write(responsestr);
+                context.Response.Flush();
             }
             catch (Exception e)
             {

@@ -16,9 +16,11 @@ namespace Server.Controllers
     {
         public async System.Threading.Tasks.Task Post()
         {
+            // Taken before the await: the answer is written through it after the body is read.
+            HttpContext context = HttpContext.Current;
             try
             {
-                string host = HttpContext.Current.Request.UserHostAddress;
+                string host = context.Request.UserHostAddress;
                 AccessController control = DataManagement.GetDeviceFromIP(host) as AccessController;
                 if (control == null)
                 {
@@ -47,10 +49,10 @@ namespace Server.Controllers
                 resp.Key = incoming.Key;
                 resp.Now = String.Format("{0}{1}", DateTime.Now.ToString("yyyyMMddHHmmss"), DateTime.Now.DayOfWeek.ToString("D"));
                 string response = CloudAccessAESHelper.Encrypt(JsonConvert.SerializeObject(resp), control.AES);
-                HttpContext.Current.Response.AddHeader("Content-Type", "text/html");
-                HttpContext.Current.Response.AddHeader("Content-Length", response.Length.ToString());
-                HttpContext.Current.Response.Write(response);
-                HttpContext.Current.Response.Flush();
+                context.Response.AddHeader("Content-Type", "text/html");
+                context.Response.AddHeader("Content-Length", response.Length.ToString());
+                context.Response.Write(response);
+                context.Response.Flush();
 
                 ThreadPool.QueueUserWorkItem(new WaitCallback(CloudAccessStatusWorkThread), control);
             }

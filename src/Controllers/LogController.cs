@@ -13,6 +13,7 @@ namespace Server.Controllers
     {
         public ICollection<Log> Get([FromUri] DateTime from, DateTime to, LogType type, int limit = -1)
         {
+            VerifyClient();
             return LogManagement.Retrieve(from, to, type, limit);
         }
 

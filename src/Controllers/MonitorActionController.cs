@@ -108,7 +108,7 @@ namespace Server.Controllers
                 {
                     return;
                 }
-                LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} DND is ON", monitor.type, monitor.Network.IP), monitor.GetFlat().ToString(), monitor);
+                LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} DND is ON", monitor.type, monitor.Network.IP), monitor.GetFlat()?.ToString(), monitor);
                 monitor.IsDeviceOnLine = true;
                 monitor.Rebooting = false;
                 monitor.DND = true;
@@ -134,7 +134,7 @@ namespace Server.Controllers
                 {
                     return;
                 }
-                LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} DND is OFF", monitor.type, monitor.Network.IP), monitor.GetFlat().ToString(), monitor);
+                LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} DND is OFF", monitor.type, monitor.Network.IP), monitor.GetFlat()?.ToString(), monitor);
                 monitor.IsDeviceOnLine = true;
                 monitor.Rebooting = false;
                 monitor.DND = false;
@@ -189,7 +189,7 @@ namespace Server.Controllers
                 {
                     return;
                 }
-                SipMonitor monitor = DataManagement.GetDeviceFromIP(host) as IndoorMonitor;
+                SipMonitor monitor = DataManagement.GetDeviceFromIP(host) as SipMonitor;
                 if (monitor == null)
                 {
                     return;
@@ -253,8 +253,9 @@ namespace Server.Controllers
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogManagement.Create(LogType.Error, ex.Message, ex.StackTrace);
             }
         }
     }

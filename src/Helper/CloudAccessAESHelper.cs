@@ -22,11 +22,11 @@ namespace Server.Helper
                 string[] array2 = text.Split(new char[1] { '=' }, 2);
                 if (array2.Length == 2)
                 {
-                    dictionary.Add(array2[0], array2[1]);
+                    dictionary[array2[0]] = array2[1];
                 }
                 else
                 {
-                    dictionary.Add(array2[0], string.Empty);
+                    dictionary[array2[0]] = string.Empty;
                 }
             }
 
@@ -37,13 +37,18 @@ namespace Server.Helper
         {
             byte[] bytes = Encoding.Default.GetBytes(key);
             byte[] bytes2 = Encoding.Default.GetBytes(toEncrypt);
-            Aes aes = Aes.Create();
-            aes.KeySize = 128;
-            aes.Key = bytes;
-            aes.Mode = CipherMode.ECB;
-            aes.Padding = PaddingMode.Zeros;
-            byte[] inArray = aes.CreateEncryptor().TransformFinalBlock(bytes2, 0, bytes2.Length);
-            return "DATAS={" + BitConverter.ToString(inArray).Replace("-", "") + "}";
+            using (Aes aes = Aes.Create())
+            {
+                aes.KeySize = 128;
+                aes.Key = bytes;
+                aes.Mode = CipherMode.ECB;
+                aes.Padding = PaddingMode.Zeros;
+                using (ICryptoTransform encryptor = aes.CreateEncryptor())
+                {
+                    byte[] inArray = encryptor.TransformFinalBlock(bytes2, 0, bytes2.Length);
+                    return "DATAS={" + BitConverter.ToString(inArray).Replace("-", "") + "}";
+                }
+            }
         }
 
         public static string Decrypt(string toDecrypt, string key)
@@ -51,13 +56,19 @@ namespace Server.Helper
             toDecrypt = toDecrypt.Substring(6);
             byte[] toEncryptArray = Convert.FromBase64String(toDecrypt);
             byte[] bytes = Encoding.Default.GetBytes(key);
-            Aes aes = Aes.Create();
-            aes.KeySize = 128;
-            aes.Key = bytes;
-            aes.Mode = CipherMode.ECB;
-            aes.Padding = PaddingMode.Zeros;
-            byte[] bytes2 = aes.CreateDecryptor().TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-            return Encoding.Default.GetString(bytes2);
+            using (Aes aes = Aes.Create())
+            {
+                aes.KeySize = 128;
+                aes.Key = bytes;
+                aes.Mode = CipherMode.ECB;
+                aes.Padding = PaddingMode.Zeros;
+                using (ICryptoTransform decryptor = aes.CreateDecryptor())
+                {
+                    byte[] bytes2 = decryptor.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                    // The zero padding is taken off again.
+                    return Encoding.Default.GetString(bytes2).TrimEnd('\0');
+                }
+            }
         }
 
         protected static string bytesToHexString(byte[] src)

@@ -133,7 +133,9 @@ namespace Server.Management
                             case "concierge.doorpanel":
                             case "concierge.doorpanel.config":
                             case "concierge.location":
-                                if (ss[1].Split(',').Length != 4)
+                                bool useIPCamera;
+                                // The door panel's camera flag must be true or false.
+                                if (ss[1].Split(',').Length != 4 || (key == "concierge.doorpanel.config" && !bool.TryParse(ss[1].Split(',')[2].Trim(), out useIPCamera)))
                                     sb.Append(string.Format("Error in Line {0}: {1}\r\n\r\n",
                                         lineindex, line));
                                 break;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using Microsoft.AspNet.SignalR;
 
@@ -8,6 +9,11 @@ namespace Server.Management
     {
         public void Send(string msg)
         {
+            // Only a connection bound to a registered client may pass messages on.
+            if (!ClientManagement.GetClients().Any(c => Context.ConnectionId.Equals(c.ConnectionID)))
+            {
+                throw new UnauthorizedAccessException("request failed, client is not verified.");
+            }
             Clients.Others.Broadcast(msg);
         }
 
@@ -50,9 +56,12 @@ namespace Server.Management
                         //客户端上线这个值更新
                         ++client.ConnectCount;
                         client.ClientType = clientType;
+                        return;
                     }
                 }
             }
+            // A connection that is not bound to a registered client is refused.
+            throw new UnauthorizedAccessException("request failed, client is not verified.");
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Web;
 
 namespace Server.Management
@@ -105,12 +106,14 @@ namespace Server.Management
 
             // The first interface whose IPv4 address, MAC, gateway and DNS can all be read wins.
             // First() throws on an interface with no gateway or DNS entry, and the catch moves on
-            // to the next interface. Values assigned before that throw are kept, so the IP and
-            // mask may come from an interface that was later skipped.
+            // to the next interface. The gateway and DNS are read before anything is assigned, so
+            // no value comes from an interface that was skipped.
             foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
             {
                 try
                 {
+                    string gateway = ni.GetIPProperties().GatewayAddresses.First().Address.ToString();
+                    string nameserver = ni.GetIPProperties().DnsAddresses.First().ToString();
                     foreach (var ip in ni.GetIPProperties().UnicastAddresses)
                     {
                         // Only IPv4 is taken. The IPv6 addresses an interface also lists are
@@ -123,8 +126,8 @@ namespace Server.Management
                         }
                     }
                     DataServer_MACAddress = ni.GetPhysicalAddress().ToString();
-                    DataServer_Gateway = ni.GetIPProperties().GatewayAddresses.First().Address.ToString();
-                    DataServer_Nameserver = ni.GetIPProperties().DnsAddresses.First().ToString();
+                    DataServer_Gateway = gateway;
+                    DataServer_Nameserver = nameserver;
                 }
                 catch { continue; }
                 // Reached only when the whole try block succeeded, so later interfaces are not
@@ -144,7 +147,10 @@ namespace Server.Management
 
                 config.SIPServerIP = DataServer_IP;
                 config.DataServerIP = DataServer_IP;
-                config.ConciergeSIPAccount = new SIPAccountInfo("99999", DataServer_IP, "99999", "123456");
+                // The concierge SIP account gets a random password of its own on each site.
+                byte[] secret = new byte[8];
+                using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(secret); }
+                config.ConciergeSIPAccount = new SIPAccountInfo("99999", DataServer_IP, "99999", BitConverter.ToString(secret).Replace("-", ""));
                 config.ConciergeNetwork = new NetworkInfo(DataServer_IP, DataServer_SubnetMask, DataServer_Gateway, DataServer_Nameserver, DataServer_IP, DataServer_MACAddress);
                 config.CreateTheObj();
             }
@@ -1290,6 +1296,15 @@ namespace Server.Management
         }
 
         /// <summary>
+        /// The fob with this fob number, else null.
+        /// </summary>
+        public static Fob GetFobFromAccessID(string AccessID)
+        {
+            if (AccessID != null && fobListID.ContainsKey(AccessID)) { return fobListID[AccessID]; }
+            return null;
+        }
+
+        /// <summary>
         /// A null UUID makes ContainsKey throw.
         /// </summary>
         public static Fob GetFob(string UUID)
@@ -1724,7 +1739,7 @@ namespace Server.Management
                 LogManagement.Create(LogType.Error, "Entrance panel validation failed!", "Device unlock delay is not valid");
                 return null;
             }
-            if (model.UnlockTimeout <= 0 || model.UnlockDelay > 9)
+            if (model.UnlockTimeout <= 0 || model.UnlockTimeout > 9)
             {
                 LogManagement.Create(LogType.Error, "Entrance panel validation failed!", "Device unlock timeout is not valid");
                 return null;
@@ -1957,19 +1972,19 @@ namespace Server.Management
                 if (model.SipAccount == null && dbmodel.SipAccount == null) { bSIPDirty = false; }
                 else if (model.SipAccount != null && dbmodel.SipAccount != null && model.SipAccount.Equals(dbmodel.SipAccount)) { bSIPDirty = false; }
 
-                // The old account is taken off the flat and out of the index before the update, so
-                // the index is keyed by the new call ID afterwards.
+                // The old account is taken off the flat, and the flat out of the indexes, before the
+                // update, so the indexes are keyed by the new call ID and door entry ID afterwards.
                 if (bSIPDirty)
                 {
                     dbmodel.RemoveSIPAccount();
-                    UnlinkModel(dbmodel);
                 }
+                UnlinkModel(dbmodel);
 
                 dbmodel.UpdateTheObj(model);
 
+                LinkModel(dbmodel);
                 if (bSIPDirty)
                 {
-                    LinkModel(dbmodel);
                     if (dbmodel.SipAccount != null)
                     {
                         dbmodel.PushSIPAccount();

@@ -105,6 +105,12 @@ namespace Server.Models
         [JsonProperty]
         public Dictionary<string, string[]> DoorEntryList { get; set; }
 
+        /// <summary>
+        /// Taken while the forwarding workers read and write DoorEntryList. Static, so that the
+        /// field copy of an update never replaces it.
+        /// </summary>
+        private static readonly object forwardingLock = new object();
+
         public DoorPanel() { }
 
         public new static System.Collections.Generic.Dictionary<string, DoorPanel> Retrieve()
@@ -200,18 +206,15 @@ namespace Server.Models
                 DP.RTSP = string.Format("rtsp://{0}:{1}@{2}:8554/ch01", DP.ConfigUsername, DP.ConfigPassword, DP.Network.IP);
             }
 
-            // A changed redirect setting drops the cached list so the next push resends every
-            // entry instead of only the changed ones.
-            if (DP.Redirect != Redirect)
-            {
-                DoorEntryList = null;
-            }
+            // A changed redirect setting makes the push resend every entry instead of only the
+            // changed ones.
+            bool redirectChanged = DP.Redirect != Redirect;
 
             Redirect = DP.Redirect;
-            // The push runs on a worker thread and may read fields while the copy below is still
-            // writing them.
-            PushForwarding();
+            // The push runs on a worker thread, so it is queued once the copy below has written
+            // the new values.
             base.UpdateTheObj(obj);
+            PushForwarding(redirectChanged);
             PushSIPAccount();
         }
 
@@ -226,9 +229,12 @@ namespace Server.Models
 
         public override void RemoveTheObj()
         {
-            if (DoorEntryList != null)
+            lock (forwardingLock)
             {
-                DoorEntryList.Clear();
+                if (DoorEntryList != null)
+                {
+                    DoorEntryList.Clear();
+                }
             }
             base.RemoveTheObj();
             RemoveSIPAccount();
@@ -266,88 +272,92 @@ namespace Server.Models
                 return;
             }
 
-            Dictionary<string, Flat> flats = new Dictionary<string, Flat>();
-            foreach (Flat flat in DataManagement.GetFlat(Estate, Building, null, null))
+            // One worker at a time reads and writes DoorEntryList.
+            lock (forwardingLock)
             {
-                if (flat.SipAccount == null)
+                Dictionary<string, Flat> flats = new Dictionary<string, Flat>();
+                foreach (Flat flat in DataManagement.GetFlat(Estate, Building, null, null))
                 {
-                    continue;
-                }
-
-                if (string.IsNullOrWhiteSpace(flat.DoorEntryID))
-                {
-                    continue;
-                }
-
-                // When several flats share a door entry ID, only the first one found is used.
-                if (flats.ContainsKey(flat.DoorEntryID))
-                {
-                    continue;
-                }
-
-                flats.Add(flat.DoorEntryID, flat);
-            }
-
-            // DoorEntryList holds what was last sent to the panel; a forced flush empties it so
-            // every flat is resent.
-            if (ForceFlush || DoorEntryList == null)
-            {
-                DoorEntryList = new Dictionary<string, string[]>();
-            }
-            Dictionary<string, string[]> newDict = new Dictionary<string, string[]>();
-            foreach (var item in from item in flats orderby item.Value.DoorEntryID ascending select item)
-            {
-                newDict.Add(item.Key, new string[]
-                {
-                    item.Value.UUID,
-                    item.Value.IsRedirect() ? "1" : "0"
-                });
-
-                // Matching entries are removed from the old list as they are handled, so whatever
-                // remains afterwards belongs to flats no longer present and is withdrawn below.
-                if (DoorEntryList.ContainsKey(item.Key))
-                {
-                    bool Redir = false;
-                    if (DoorEntryList[item.Key][1].Equals("1"))
+                    if (flat.SipAccount == null)
                     {
-                        Redir = true;
-                    }
-
-                    // An entry is skipped only if both the flat GUID and its redirect flag are
-                    // unchanged; "1" marks redirect.
-                    if (DoorEntryList[item.Key][0].Equals(item.Value.UUID)
-                        && Redir == item.Value.IsRedirect())
-                    {
-                        DoorEntryList.Remove(item.Key);
                         continue;
                     }
-                    else
+
+                    if (string.IsNullOrWhiteSpace(flat.DoorEntryID))
                     {
-                        DoorEntryList.Remove(item.Key);
+                        continue;
+                    }
+
+                    // When several flats share a door entry ID, only the first one found is used.
+                    if (flats.ContainsKey(flat.DoorEntryID))
+                    {
+                        continue;
+                    }
+
+                    flats.Add(flat.DoorEntryID, flat);
+                }
+
+                // DoorEntryList holds what was last sent to the panel; a forced flush keeps it, so
+                // entries of removed flats are still withdrawn, and resends every flat.
+                if (DoorEntryList == null)
+                {
+                    DoorEntryList = new Dictionary<string, string[]>();
+                }
+                Dictionary<string, string[]> newDict = new Dictionary<string, string[]>();
+                foreach (var item in from item in flats orderby item.Value.DoorEntryID ascending select item)
+                {
+                    newDict.Add(item.Key, new string[]
+                    {
+                        item.Value.UUID,
+                        item.Value.IsRedirect() ? "1" : "0"
+                    });
+
+                    // Matching entries are removed from the old list as they are handled, so whatever
+                    // remains afterwards belongs to flats no longer present and is withdrawn below.
+                    if (DoorEntryList.ContainsKey(item.Key))
+                    {
+                        bool Redir = false;
+                        if (DoorEntryList[item.Key][1].Equals("1"))
+                        {
+                            Redir = true;
+                        }
+
+                        // An entry is skipped only if both the flat GUID and its redirect flag are
+                        // unchanged; "1" marks redirect.
+                        if (!ForceFlush && DoorEntryList[item.Key][0].Equals(item.Value.UUID)
+                            && Redir == item.Value.IsRedirect())
+                        {
+                            DoorEntryList.Remove(item.Key);
+                            continue;
+                        }
+                        else
+                        {
+                            DoorEntryList.Remove(item.Key);
+                        }
+                    }
+
+                    AddDNAKEForwarding(item.Key, item.Value);
+
+                    System.Threading.ThreadPool.QueueUserWorkItem(ApplyDNAKEPhoneBookThreadWork, string.Format("name={0}&room={1}", HttpUtility.UrlEncode(item.Value.Name), item.Value.DoorEntryID));
+                }
+
+
+                foreach (var item in DoorEntryList)
+                {
+                    System.Threading.ThreadPool.QueueUserWorkItem(ApplyDNAKEForwardingThreadWork, string.Format("room={0}&remove=1", item.Key));
+
+                    Flat flat = DataManagement.GetFlat(item.Value[0]);
+                    if (flat != null)
+                    {
+                        // Room 0 clears the directory name for a removed flat.
+                        System.Threading.ThreadPool.QueueUserWorkItem(ApplyDNAKEPhoneBookThreadWork, string.Format("name={0}&room=0", HttpUtility.UrlEncode(flat.Name)));
                     }
                 }
 
-                AddDNAKEForwarding(item.Key, item.Value);
-
-                System.Threading.ThreadPool.QueueUserWorkItem(ApplyDNAKEPhoneBookThreadWork, string.Format("name={0}&room={1}", HttpUtility.UrlEncode(item.Value.Name), item.Value.DoorEntryID));
+                // The new list becomes the record of what was sent; a queued forwarding request
+                // that fails marks its entry to be sent again.
+                DoorEntryList = newDict;
             }
-
-
-            foreach (var item in DoorEntryList)
-            {
-                System.Threading.ThreadPool.QueueUserWorkItem(ApplyDNAKEForwardingThreadWork, string.Format("room={0}&remove=1", item.Key));
-
-                Flat flat = DataManagement.GetFlat(item.Value[0]);
-                if (flat != null)
-                {
-                    // Room 0 clears the directory name for a removed flat.
-                    System.Threading.ThreadPool.QueueUserWorkItem(ApplyDNAKEPhoneBookThreadWork, string.Format("name={0}&room=0", HttpUtility.UrlEncode(flat.Name)));
-                }
-            }
-
-            // The new list becomes the record of what was sent even when some of the queued
-            // requests fail.
-            DoorEntryList = newDict;
         }
 
 
@@ -392,19 +402,28 @@ namespace Server.Models
                             // The request is built by hand; Content-Length uses the character
                             // count, which matches the byte count only because the body is ASCII
                             // after URL encoding.
-                            string buffers = string.Format("POST /cgi-bin/forward.cgi HTTP/1.1\r\nHost: {0}\r\nAuthorization: Basic {1}\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {2}\r\n\r\n{3}", Network.IP, Authorization, query.Length, query);
+                            string buffers = string.Format("POST /cgi-bin/forward.cgi HTTP/1.1\r\nHost: {0}\r\nAuthorization: Basic {1}\r\nConnection: close\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {2}\r\n\r\n{3}", Network.IP, Authorization, query.Length, query);
                             byte[] writeBuffer = Encoding.ASCII.GetBytes(buffers);
                             ns.Write(writeBuffer, 0, writeBuffer.Length);
                             ns.Flush();
-                            // Reads until the panel closes the connection. All errors are
-                            // swallowed, so a failed push leaves no trace.
-                            sr.ReadToEnd();
+                            // Reads until the panel closes the connection; an answer other than
+                            // 200 counts as a failure.
+                            if (sr.ReadToEnd().Split(' ')[1] != "200")
+                            {
+                                throw new IOException("forwarding refused");
+                            }
                         }
                     }
                 }
             }
             catch
             {
+                // The entry is recorded with no flat, so the next push sends it, or withdraws it,
+                // again.
+                lock (forwardingLock)
+                {
+                    if (DoorEntryList != null) { DoorEntryList[HttpUtility.ParseQueryString(query)["room"]] = new string[] { "", "0" }; }
+                }
             }
         }
         private void ApplyDNAKEPhoneBookThreadWork(object obj)
@@ -424,7 +443,7 @@ namespace Server.Models
                     {
                         using (StreamReader sr = new StreamReader(ns))
                         {
-                            string buffers = string.Format("POST /cgi-bin/name_dial.cgi HTTP/1.1\r\nHost: {0}\r\nAuthorization: Basic {1}\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {2}\r\n\r\n{3}", Network.IP, Authorization, query.Length, query);
+                            string buffers = string.Format("POST /cgi-bin/name_dial.cgi HTTP/1.1\r\nHost: {0}\r\nAuthorization: Basic {1}\r\nConnection: close\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {2}\r\n\r\n{3}", Network.IP, Authorization, query.Length, query);
                             byte[] writeBuffer = Encoding.ASCII.GetBytes(buffers);
                             ns.Write(writeBuffer, 0, writeBuffer.Length);
                             ns.Flush();

@@ -323,9 +323,11 @@ namespace Server.Models
 
         public void PushSIPAccount()
         {
+            // The account is passed as state, so an update that swaps it before the work item runs
+            // does not leave the worker without one.
             if (SipAccount != null)
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(PushSIPAccountWork);
+                System.Threading.ThreadPool.QueueUserWorkItem(PushSIPAccountWork, SipAccount);
             }
         }
 
@@ -349,6 +351,7 @@ namespace Server.Models
 
         private void PushSIPAccountWork(object obj)
         {
+            SIPAccountInfo account = (SIPAccountInfo)obj;
             try
             {
                 using (HttpClient httpClient = new HttpClient())
@@ -359,7 +362,7 @@ namespace Server.Models
 
                     // The extension is named after the flat, with "Estate / Building / Floor" as
                     // the last name.
-                    string query = string.Format("AddExtension?num={0}&username={1}&password={2}&firstname={3}&lastname={4}", HttpUtility.UrlEncode(SipAccount.GetCallID()), HttpUtility.UrlEncode(SipAccount.GetUsername()), HttpUtility.UrlEncode(SipAccount.GetPassword()), HttpUtility.UrlEncode(Name), HttpUtility.UrlEncode(Estate + " / " + Building + " / " + Floor));
+                    string query = string.Format("AddExtension?num={0}&username={1}&password={2}&firstname={3}&lastname={4}", HttpUtility.UrlEncode(account.GetCallID()), HttpUtility.UrlEncode(account.GetUsername()), HttpUtility.UrlEncode(account.GetPassword()), HttpUtility.UrlEncode(Name), HttpUtility.UrlEncode(Estate + " / " + Building + " / " + Floor));
 
                     using (HttpResponseMessage response = httpClient.GetAsync(query).Result)
                     {

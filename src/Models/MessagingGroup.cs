@@ -15,11 +15,14 @@ namespace Server.Models
         [Required, Newtonsoft.Json.JsonProperty]
         public string Name { get; set; }
 
-        [Newtonsoft.Json.JsonProperty]
-        public HashSet<string> FlatGUID { get; set; }
+        /// <summary>
+        /// A group sent or stored without its flat or user list gets an empty one.
+        /// </summary>
+        [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public HashSet<string> FlatGUID { get; set; } = new HashSet<string>();
 
-        [Newtonsoft.Json.JsonProperty]
-        public HashSet<string> UserGUID { get; set; }
+        [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+        public HashSet<string> UserGUID { get; set; } = new HashSet<string>();
 
         [Newtonsoft.Json.JsonProperty]
         public bool IsCallEnabled { get; set; }
@@ -344,8 +347,7 @@ namespace Server.Models
         }
 
         /// <summary>
-        /// All failures are swallowed here, so a failed delete leaves the group on the telephony
-        /// service silently.
+        /// A failed delete leaves the group on the telephony service; failures reach the error log.
         /// </summary>
         private void RemoveSIPAccountWork(object obj)
         {
@@ -358,8 +360,7 @@ namespace Server.Models
                 {
                     client.Timeout = System.TimeSpan.FromSeconds(10);
                     client.BaseAddress = new System.Uri("http://127.0.0.1:5678/");
-                    // The number is inserted without URL encoding, unlike the add requests.
-                    string requestUrl = string.Format("DeleteGroup?num={0}", num);
+                    string requestUrl = string.Format("DeleteGroup?num={0}", HttpUtility.UrlEncode(num));
                     using (HttpResponseMessage response = client.GetAsync(requestUrl).Result)
                     {
                         if (response.IsSuccessStatusCode)
@@ -367,7 +368,7 @@ namespace Server.Models
                     }
                 }
             }
-            catch { }
+            catch (System.Exception e) { LogManagement.Create(LogType.Error, e.Message, e.StackTrace); }
         }
 
         /// <summary>

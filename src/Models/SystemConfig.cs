@@ -262,11 +262,16 @@ namespace Server.Models
 
         /// <summary>
         /// The old extension removal is queued before the base update and the new one after it, so
-        /// both run on pool threads and their order on the phone server is not guaranteed.
+        /// both run on pool threads and their order on the phone server is not guaranteed. The old
+        /// one is therefore removed only when the call ID changes.
         /// </summary>
         public override void UpdateTheObj(BaseObj obj)
         {
-            RemoveSIPAccount();
+            SIPAccountInfo incoming = (obj as SystemConfig)?.ConciergeSIPAccount;
+            if (incoming != null && ConciergeSIPAccount != null && incoming.GetCallID() != ConciergeSIPAccount.GetCallID())
+            {
+                RemoveSIPAccount();
+            }
             base.UpdateTheObj(obj);
             PushSIPAccount();
         }

@@ -127,10 +127,10 @@ namespace Server.Models
         }
 
         /// <summary>
-        /// Only the secret column changes; the stored object is untouched. Database errors are
-        /// swallowed, so a failed reset is not reported.
+        /// Only the secret column changes; the stored object is untouched. Returns false when the
+        /// database fails or holds no row for this admin.
         /// </summary>
-        public void ResetCredential(string username, string password)
+        public bool ResetCredential(string username, string password)
         {
             string auth = null;
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.ASCII.GetBytes(password)))
@@ -146,11 +146,11 @@ namespace Server.Models
                     {
                         command.Parameters.Add("@param1", MySqlDbType.VarChar).Value = auth;
                         command.Parameters.Add("@param2", MySqlDbType.VarChar).Value = UUID;
-                        command.ExecuteNonQuery();
+                        return command.ExecuteNonQuery() == 1;
                     }
                 }
             }
-            catch { }
+            catch { return false; }
         }
     }
 }

@@ -104,12 +104,12 @@ namespace Server.Models
         }
 
         /// <summary>
-        /// Counts calendar years only: born December 2000 gives 24 in January 2024, though the
-        /// person is 23.
+        /// Counts full years: born December 2000 gives 23 in January 2024.
         /// </summary>
         public int GetAge()
         {
-            return DateTime.Now.Year - Birth.Year;
+            int age = DateTime.Now.Year - Birth.Year;
+            return Birth.AddYears(age) > DateTime.Now ? age - 1 : age;
         }
 
         public string GetEmail()

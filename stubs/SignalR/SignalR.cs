@@ -193,11 +193,20 @@ namespace Microsoft.AspNet.SignalR
                     result = messages.Select(JToken.Parse);
                     break;
                 case "connect":
-                    CreateHub(context, id).OnConnected().Wait();
-                    result = new { ConnectionId = id };
-                    break;
                 case "reconnect":
-                    CreateHub(context, id).OnReconnected().Wait();
+                    try
+                    {
+                        Hub connected = CreateHub(context, id);
+                        (action == "connect" ? connected.OnConnected() : connected.OnReconnected()).Wait();
+                    }
+                    catch
+                    {
+                        // A hub that throws while connecting refuses the connection.
+                        Connections.TryRemove(id, out queue);
+                        context.Response.StatusCode = 403;
+                        return;
+                    }
+                    result = action == "connect" ? new { ConnectionId = id } : null;
                     break;
                 case "disconnect":
                     CreateHub(context, id).OnDisconnected(true).Wait();

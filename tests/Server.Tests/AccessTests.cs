@@ -122,14 +122,19 @@ namespace Server.Tests
         }
 
         [Fact]
-        public async Task CloudAccessOpensForACardAndForAButtonOnlyWithPushToExit()
+        public async Task CloudAccessOpensForAFobsCardAndForAButtonOnlyWithPushToExit()
         {
             var client = await Api.SignOn();
             string ip = Api.DeviceIP();
-            await Controller(client, ip, pushToExit: false);
-            foreach (var (type, expected) in new[] { (0, "1"), (3, "0") })
+            var door = await client.Add("AccessDoor", Door(await Controller(client, ip, pushToExit: false), "1"));
+            var time = await client.Add("AccessTime", new JsonObject { ["Name"] = Api.Unique("All day "), ["FromTime"] = "2027-01-01T00:00:00", ["ToTime"] = "2027-01-01T23:59:59" });
+            var resident = await client.Add("UserResident", new JsonObject { ["FlatGUID"] = (string)(await client.Flat())["UUID"], ["FirstName"] = "Fay", ["LastName"] = Api.Unique("Card") });
+            string card = Api.Unique("7");
+            await client.Add("Fob", new JsonObject { ["AccessID"] = card, ["UserGUID"] = (string)resident["UUID"], ["AccessDoorList"] = new JsonArray((string)door["UUID"]), ["AccessTimeList"] = new JsonArray((string)time["UUID"]), ["IsFobEnabled"] = true });
+            // The fob's card opens its door; an unknown card and the button, without push to exit, do not.
+            foreach (var (cardNumber, type, expected) in new[] { (card, 0, "1"), (Api.Unique("7"), 0, "0"), (card, 3, "0") })
             {
-                var request = new JsonObject { ["Card"] = "123456", ["type"] = type, ["Reader"] = "1", ["Status"] = "00", ["Input"] = "01" };
+                var request = new JsonObject { ["Card"] = cardNumber, ["type"] = type, ["Reader"] = "1", ["Status"] = "00", ["Input"] = "01" };
                 var response = await FromController(ip, "api/CloudAccess", request);
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Equal(expected, (string)Decrypt(await response.Content.ReadAsStringAsync())["AcsRes"]);

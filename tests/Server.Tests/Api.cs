@@ -19,6 +19,8 @@ namespace Server.Tests
         public const string Server = "http://127.0.0.1:8080/";
         public const string InstallerUser = "installer", InstallerPassword = "installer-pass";
         public const string StaffUser = "staff", StaffPassword = "staff-pass";
+        /// <summary>The ClientAuthKey of src/Web.config.</summary>
+        public const string ClientKey = "change-this-client-key-on-each-site";
         private static readonly Random random = new Random();
 
         /// <summary>
@@ -44,7 +46,7 @@ namespace Server.Tests
         public static async Task<string> OnetimeCode(HttpClient http)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/Auth");
-            request.Headers.Add("Auth", "hello");
+            request.Headers.Add("Auth", ClientKey);
             var response = await http.SendAsync(request);
             return response.Headers.GetValues("Auth").First();
         }

@@ -25,6 +25,9 @@ namespace Server.Tests
         {
             var http = Api.From("127.0.0.1");
             Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("api/Auth")).StatusCode);
+            var wrongKey = new HttpRequestMessage(HttpMethod.Get, "api/Auth");
+            wrongKey.Headers.Add("Auth", "hello");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(wrongKey)).StatusCode);
 
             string code = await Api.OnetimeCode(http);
             foreach (var expected in new[] { HttpStatusCode.NoContent, HttpStatusCode.Unauthorized })
@@ -87,6 +90,8 @@ namespace Server.Tests
             Assert.Contains(byDate, l => (string)l["FobID"] == fob);
             Assert.All(byDate, l => Assert.Equal(2, (int)l["logType"]));
             Assert.Single((await client.Get($"api/Log?from={DateTime.Now.AddMinutes(-1):s}&to={DateTime.Now.AddMinutes(1):s}&type=0&limit=1")).AsArray());
+            var stranger = new Client(client.Http, "unknown");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await stranger.Send(HttpMethod.Get, $"api/Log?from={DateTime.Now.AddMinutes(-1):s}&to={DateTime.Now.AddMinutes(1):s}&type=2")).StatusCode);
         }
 
         [Fact]
@@ -115,6 +120,10 @@ namespace Server.Tests
             Assert.Contains(messages, m => (string)m["M"] == "Broadcast" && (string)m["A"][0] == "hello");
             Assert.Contains(messages, m => (string)m["M"] == "Insert" && (string)m["A"][0] == "Holiday" && (string)m["A"][1]["UUID"] == (string)holiday["UUID"]);
             Assert.DoesNotContain(await senderHub.Poll(), m => (string)m["M"] == "Broadcast" || (string)m["M"] == "Insert");
+
+            var stranger = new HttpRequestMessage(HttpMethod.Get, "signalr/connect?hub=ClientHub&transport=longPolling");
+            stranger.Headers.Add("Auth", "unknown");
+            Assert.Equal(HttpStatusCode.Forbidden, (await sender.Http.SendAsync(stranger)).StatusCode);
         }
     }
 

@@ -82,6 +82,15 @@ namespace Server.Tests
                 var bad = new JsonObject { ["Estate"] = "Estate T", ["Building"] = "Block T", ["Floor"] = "Floor T", ["Name"] = Api.Unique("Flat "), ["DoorEntryID"] = entry };
                 Assert.Equal(HttpStatusCode.Forbidden, await client.Try(HttpMethod.Post, "Flat", bad));
             }
+
+            // A flat given a new door entry ID, with its SIP account unchanged, frees the old one and takes the new one.
+            string building = Api.Unique("Block ");
+            var moved = await client.Flat(building: building, entry: "101");
+            moved["DoorEntryID"] = "102";
+            Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Put, "api/Flat", moved)).StatusCode);
+            JsonObject Entry(string entry) => new JsonObject { ["Estate"] = "Estate T", ["Building"] = building, ["Floor"] = "Floor T", ["Name"] = Api.Unique("Flat "), ["DoorEntryID"] = entry };
+            Assert.Equal(HttpStatusCode.Forbidden, await client.Try(HttpMethod.Post, "Flat", Entry("102")));
+            Assert.Equal(HttpStatusCode.NoContent, await client.Try(HttpMethod.Post, "Flat", Entry("101")));
         }
 
         [Fact]
@@ -168,6 +177,12 @@ namespace Server.Tests
                 Assert.Equal(Qs(flat["SipAccount"].AsObject(), "SipCallID"), (string)pushed["members"].AsArray().Single());
             }
 
+            // A group sent without its flat and user lists is added, updated and removed.
+            var bare = await client.Add("MessagingGroup", new JsonObject { ["Name"] = Api.Unique("Bare "), ["IsCallEnabled"] = false });
+            bare["Name"] = Api.Unique("Bare ");
+            Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Put, "api/MessagingGroup", bare)).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Delete, "api/MessagingGroup/" + Qs(bare, "UUID"))).StatusCode);
+
             var multicast = await client.Add("MessagingGroup", new JsonObject { ["Name"] = Api.Unique("Page "), ["FlatGUID"] = new JsonArray(), ["UserGUID"] = new JsonArray(), ["IsCallEnabled"] = true, ["CallNumber"] = Api.Unique("6"), ["GroupCallType"] = 2, ["Estate"] = "Estate T", ["Building"] = "Block T", ["Floor"] = floor, ["MulticastAddress"] = "224.0.0.9", ["MulticastPort"] = "5000" });
             var configs = Configs(await Api.Eventually(() => Api.DeviceRequests(ip), r => Configs(r).LastOrDefault()?.EndsWith("&multicast=224.0.0.9:5000") == true)).ToList();
             Assert.EndsWith("&multicast=224.0.0.9:5000", configs.Last());
@@ -195,6 +210,12 @@ namespace Server.Tests
             Assert.True((bool)(await Api.Eventually(() => client.Get("api/IndoorMonitor/" + id), m => (bool)m["DND"]))["DND"]);
             Assert.Equal(HttpStatusCode.NoContent, (await Api.From(ip).GetAsync($"api/MonitorAction?action=Registered&value={ip}")).StatusCode);
             Assert.True((bool)(await Api.Eventually(() => client.Get("api/IndoorMonitor/" + id), m => (bool)m["SipAccount"]["IsLocalRegister"]))["IsDeviceOnLine"]);
+
+            // A door panel's registration is recorded too.
+            string panelIp = Api.DeviceIP();
+            string panel = Qs(await Panel(client, flat, panelIp), "UUID");
+            Assert.Equal(HttpStatusCode.NoContent, (await Api.From(panelIp).GetAsync($"api/MonitorAction?action=Registered&value={panelIp}")).StatusCode);
+            Assert.True((bool)(await Api.Eventually(() => client.Get("api/DoorPanel/" + panel), p => (bool)p["SipAccount"]["IsLocalRegister"]))["SipAccount"]["IsLocalRegister"]);
         }
 
         [Fact]

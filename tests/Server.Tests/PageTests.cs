@@ -127,10 +127,16 @@ namespace Server.Tests
             var client = await Api.SignOn();
             string estate = Api.Unique("Estate ");
             string file = $"Concierge.Global =\r\nConcierge.Global.Estate = {estate}\r\n\r\nConcierge.Location = {estate},Block I\r\n";
-            var response = await Upload(browser, "Backup/Import", Encoding.UTF8.GetBytes(file), "config.txt", true);
-            Assert.Contains($"Error in Line 4: Concierge.Location = {estate},Block I", await response.Content.ReadAsStringAsync());
-            Assert.DoesNotContain(estate, (await client.Get("api/SystemConfig"))["EstateList"].AsArray().Select(e => (string)e));
-            Assert.NotEmpty((await client.Get("api/Flat")).AsArray());
+            // A door panel whose camera flag is neither true nor false.
+            string panel = $"Concierge.Global =\r\nConcierge.Global.Estate = {estate}\r\n\r\nConcierge.DoorPanel = {estate},Block I,Gate I,A3\r\n"
+                + $"Concierge.DoorPanel.Network = {Api.DeviceIP()},00:11:22:33:44:66\r\nConcierge.DoorPanel.SIP = {Api.Unique("8")},pw,127.0.0.1\r\nConcierge.DoorPanel.Config = admin,pw,maybe,\r\n";
+            foreach (var (text, line) in new[] { (file, $"4: Concierge.Location = {estate},Block I"), (panel, "7: Concierge.DoorPanel.Config = admin,pw,maybe,") })
+            {
+                var response = await Upload(browser, "Backup/Import", Encoding.UTF8.GetBytes(text), "config.txt", true);
+                Assert.Contains($"Error in Line {line}", await response.Content.ReadAsStringAsync());
+                Assert.DoesNotContain(estate, (await client.Get("api/SystemConfig"))["EstateList"].AsArray().Select(e => (string)e));
+                Assert.NotEmpty((await client.Get("api/Flat")).AsArray());
+            }
         }
 
         [Fact]
@@ -147,7 +153,8 @@ namespace Server.Tests
                 new object[] { "Resident list" },
                 new object[] { "Exported" },
                 new object[] { "No", "Full Address", "Full Name", "Contact Value", "Tenancy Start Date", "Relationship to Head of Household" },
-                new object[] { 1, $"{number} Ground Floor, Woodland", $"Mr John {last}", "0777", 45000, "Head" }
+                // A column with no header is left out.
+                new object[] { 1, $"{number} Ground Floor, Woodland", $"Mr John {last}", "0777", 45000, "Head", "x" }
             };
             await Upload(browser, "Backup/ImportResidentData", Sheet(rows), "residents.xlsx", false);
             var resident = (await client.Get("api/UserResident")).AsArray().Single(r => (string)r["LastName"] == last);
@@ -155,6 +162,11 @@ namespace Server.Tests
             Assert.Equal("John", (string)resident["FirstName"]);
             Assert.Equal("0777", (string)resident["Phone"]);
             Assert.Equal("2023-03-15T00:00:00", (string)resident["Birth"]);
+
+            // A sheet that fails partway through, here on a blank tenancy date, changes nothing.
+            var broken = rows.Append(new object[] { 2, $"{number} Ground Floor, Woodland", $"Ms Jane {last}", "0778", "", "Spouse" }).ToArray();
+            await Upload(browser, "Backup/ImportResidentData", Sheet(broken), "residents.xlsx", true);
+            Assert.Contains((await client.Get("api/UserResident")).AsArray(), r => (string)r["UUID"] == (string)resident["UUID"]);
 
             // Removing first takes every resident out, and the sheet's are written again.
             await Upload(browser, "Backup/ImportResidentData", Sheet(rows), "residents.xlsx", true);

@@ -42,6 +42,15 @@ namespace Server.Tests
             Assert.Equal(HttpStatusCode.NoContent, (await client.Send(HttpMethod.Delete, "api/UserResident/" + id)).StatusCode);
             Assert.DoesNotContain((await client.Get("api/UserResident")).AsArray(), r => (string)r["UUID"] == id);
 
+            // Ages count full years: born tomorrow, forty years back, the resident is still 39.
+            string floor = Api.Unique("Floor ");
+            await client.Location("Estate T", "Block T", floor);
+            var aged = await client.Add("Flat", new JsonObject { ["Estate"] = "Estate T", ["Building"] = "Block T", ["Floor"] = floor, ["Name"] = "Flat Age" });
+            var birth = DateTime.Today.AddDays(1).AddYears(-40);
+            await client.Add("UserResident", new JsonObject { ["FlatGUID"] = (string)aged["UUID"], ["FirstName"] = "Old", ["LastName"] = "Age", ["Birth"] = birth.ToString("s") });
+            int age = DateTime.Today.Year - birth.Year - (birth.AddYears(DateTime.Today.Year - birth.Year) > DateTime.Today ? 1 : 0);
+            Assert.Single((await client.Get($"api/UserResident?estate=Estate T&building=Block T&floor={floor}&search={age}")).AsArray());
+
             var homeless = Person("Bob");
             homeless["FlatGUID"] = Guid.NewGuid().ToString();
             Assert.Equal(HttpStatusCode.Forbidden, await client.Try(HttpMethod.Post, "UserResident", homeless));

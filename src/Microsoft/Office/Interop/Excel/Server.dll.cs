@@ -291,7 +291,7 @@ namespace Server.Models
         ERROR_Door4NotClose = 93,
         ALARM_ExitTimeout = 97,
         OK_DoorOpen = 100,
-        OK_DoorClose = 10,
+        OK_DoorClose = 101,
     }
 }
 
