@@ -23,7 +23,7 @@ namespace Server.Controllers
             try
             {
                 //verify is from AC or not
-                string ip = System.Web.HttpContext.Current.Request.UserHostAddress;
+                string ip = context.Request.UserHostAddress;
                 AccessController controller = DataManagement.GetDeviceFromIP(ip) as AccessController;
                 if (controller == null)
                 {
