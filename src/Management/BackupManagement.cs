@@ -522,7 +522,7 @@ namespace Server.Management
                             case DeviceType.A3:
                             case DeviceType.C3:
                                 dp.SetBuildinRTSPAddress(string.Format("rtsp://{0}:{1}@{2}:8554/ch01",
-                                    dp.ConfigUsername, dp.ConfigPassword, dp.Network.IP));
+                                    Uri.EscapeDataString(dp.ConfigUsername ?? ""), Uri.EscapeDataString(dp.ConfigPassword ?? ""), dp.Network.IP));
                                 break;
                         }
                         break;

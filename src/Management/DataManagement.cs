@@ -2546,8 +2546,8 @@ namespace Server.Management
 
         public static UserResident UpdateModel(UserResident model)
         {
-            // The flat link is not refreshed on update, so a changed FlatGUID keeps the old flat
-            // link until the next start.
+            // UserResident.UpdateTheObj keeps the stored FlatGUID, so an update never moves the
+            // resident and its flat link stays as it is.
             UserResident dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try

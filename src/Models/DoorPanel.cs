@@ -203,7 +203,7 @@ namespace Server.Models
             // IP, overriding any RTSP value sent in.
             if (DeviceType.A3 == DP.type || DeviceType.C3 == DP.type)
             {
-                DP.RTSP = string.Format("rtsp://{0}:{1}@{2}:8554/ch01", DP.ConfigUsername, DP.ConfigPassword, DP.Network.IP);
+                DP.RTSP = string.Format("rtsp://{0}:{1}@{2}:8554/ch01", Uri.EscapeDataString(DP.ConfigUsername ?? ""), Uri.EscapeDataString(DP.ConfigPassword ?? ""), DP.Network.IP);
             }
 
             // A changed redirect setting makes the push resend every entry instead of only the
@@ -222,7 +222,7 @@ namespace Server.Models
         {
             if (DeviceType.A3 == type || DeviceType.C3 == type)
             {
-                RTSP = string.Format("rtsp://{0}:{1}@{2}:8554/ch01", ConfigUsername, ConfigPassword, Network.IP);
+                RTSP = string.Format("rtsp://{0}:{1}@{2}:8554/ch01", Uri.EscapeDataString(ConfigUsername ?? ""), Uri.EscapeDataString(ConfigPassword ?? ""), Network.IP);
             }
             base.UpdateTheObj();
         }
@@ -354,8 +354,8 @@ namespace Server.Models
                     }
                 }
 
-                // The new list becomes the record of what was sent; a queued forwarding request
-                // that fails marks its entry to be sent again.
+                // The new list becomes the record of what was sent; a queued forwarding or name
+                // request that fails marks its entry to be sent again.
                 DoorEntryList = newDict;
             }
         }
@@ -447,13 +447,23 @@ namespace Server.Models
                             byte[] writeBuffer = Encoding.ASCII.GetBytes(buffers);
                             ns.Write(writeBuffer, 0, writeBuffer.Length);
                             ns.Flush();
-                            sr.ReadToEnd();
+                            if (sr.ReadToEnd().Split(' ')[1] != "200")
+                            {
+                                throw new IOException("name dial refused");
+                            }
                         }
                     }
                 }
             }
             catch
             {
+                // A flat still listed is recorded with no GUID, so the next push sends its name
+                // again.
+                lock (forwardingLock)
+                {
+                    string room = HttpUtility.ParseQueryString(query)["room"];
+                    if (DoorEntryList != null && DoorEntryList.ContainsKey(room)) { DoorEntryList[room] = new string[] { "", "0" }; }
+                }
             }
         }
 

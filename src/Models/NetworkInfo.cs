@@ -104,9 +104,8 @@ namespace Server.Models
             this.IP = value;
         }
         /// <summary>
-        /// Equality compares the six fields concatenated, so shifted boundaries can match, e.g. IP
-        /// "1.2" with Subnet "3" equals IP "1.23" with empty Subnet; GetHashCode is not overridden
-        /// to match.
+        /// Equality compares the six fields joined by line breaks, so a null field equals an empty
+        /// one; GetHashCode is not overridden to match.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -116,17 +115,17 @@ namespace Server.Models
             if (o == null)
                 return false;
             StringBuilder sb1 = new StringBuilder(this.IP);
-            sb1.Append(this.Subnet);
-            sb1.Append(this.Gateway);
-            sb1.Append(this.DNS);
-            sb1.Append(this.NTP);
-            sb1.Append(this.MAC);
+            sb1.Append('\n').Append(this.Subnet);
+            sb1.Append('\n').Append(this.Gateway);
+            sb1.Append('\n').Append(this.DNS);
+            sb1.Append('\n').Append(this.NTP);
+            sb1.Append('\n').Append(this.MAC);
             StringBuilder sb2 = new StringBuilder(o.IP);
-            sb2.Append(o.Subnet);
-            sb2.Append(o.Gateway);
-            sb2.Append(o.DNS);
-            sb2.Append(o.NTP);
-            sb2.Append(o.MAC);
+            sb2.Append('\n').Append(o.Subnet);
+            sb2.Append('\n').Append(o.Gateway);
+            sb2.Append('\n').Append(o.DNS);
+            sb2.Append('\n').Append(o.NTP);
+            sb2.Append('\n').Append(o.MAC);
             if (sb1.ToString().Equals(sb2.ToString()))
                 return true;
             else

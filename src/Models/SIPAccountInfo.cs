@@ -39,7 +39,7 @@ namespace Server.Models
             SipPassword = account.SipPassword;
         }
         /// <summary>
-        /// Compares the concatenation of five fields, so different splits can be equal, and
+        /// Compares five fields joined by line breaks, so a null field equals an empty one, and
         /// registration flags are ignored; GetHashCode is not overridden to match.
         /// </summary>
         public override bool Equals(object obj)
@@ -50,15 +50,15 @@ namespace Server.Models
             if (o == null)
                 return false;
             StringBuilder sb1 = new StringBuilder(this.SipCallID);
-            sb1.Append(this.SipServerIP);
-            sb1.Append(this.SipServerIP1);
-            sb1.Append(this.SipUserName);
-            sb1.Append(this.SipPassword);
+            sb1.Append('\n').Append(this.SipServerIP);
+            sb1.Append('\n').Append(this.SipServerIP1);
+            sb1.Append('\n').Append(this.SipUserName);
+            sb1.Append('\n').Append(this.SipPassword);
             StringBuilder sb2 = new StringBuilder(o.SipCallID);
-            sb2.Append(o.SipServerIP);
-            sb2.Append(o.SipServerIP1);
-            sb2.Append(o.SipUserName);
-            sb2.Append(o.SipPassword);
+            sb2.Append('\n').Append(o.SipServerIP);
+            sb2.Append('\n').Append(o.SipServerIP1);
+            sb2.Append('\n').Append(o.SipUserName);
+            sb2.Append('\n').Append(o.SipPassword);
             if (sb1.ToString().Equals(sb2.ToString()))
                 return true;
             else
