@@ -17,7 +17,7 @@ namespace Server.Areas
         /// Only a session holding a UserAdmin counts as logged in. Every action redirects to Home
         /// when this check fails.
         /// </summary>
-        private bool VerigyLogin()
+        private bool VerifyLogin()
         {
             if (!(Session["user"] is UserAdmin))
             {
@@ -38,14 +38,14 @@ namespace Server.Areas
 
         public ActionResult Index()
         {
-            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
             ViewBag.SystemConfig = DataManagement.SYSTEMCONFIG;
             return View();
         }
 
         public ActionResult Sample()
         {
-            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
             // The embedded template text is encoded with the server's default code page, the same
             // encoding that Export uses.
             return (ActionResult)File(global::System.Text.Encoding.Default.GetBytes(global::Server.Properties.Resources.ConciergeConfig), "text/plain", "GA Concierge Template.txt");
@@ -53,7 +53,7 @@ namespace Server.Areas
 
         public ActionResult Export()
         {
-            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Data Export Request", user.ToString(), user);
             string text = BackupManagement.Export();
@@ -77,7 +77,7 @@ namespace Server.Areas
 
         public ActionResult Import(HttpPostedFileBase file, bool check_remove)
         {
-            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Data Import Request", user.ToString(), user);
             if (file != null && file.ContentLength > 0)
@@ -110,7 +110,7 @@ namespace Server.Areas
         public ActionResult ImportResidentData(HttpPostedFileBase file, bool check_remove)
         {
             bool check_Remove = check_remove;
-            if (!VerigyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Resident Data Import Request", user.ToString(), user);
             if (file != null && file.ContentLength > 0)
@@ -257,9 +257,9 @@ namespace Server.Areas
                             // The tenancy start cell holds an Excel serial date (an OLE Automation
                             // date), which is converted here. A blank or non-numeric cell makes
                             // double.Parse throw, and that aborts the whole import before anything is
-                            // changed. The date is stored through SetBrithDay.
+                            // changed. The date is stored through SetBirthDay.
                             DateTime dateTime = DateTime.FromOADate(double.Parse(tenancyStartDate));
-                            newUser.SetBrithDay(dateTime);
+                            newUser.SetBirthDay(dateTime);
                             newUser.LastName = lastName;
                             newUser.FlatGUID = flats.First().UUID;
                             newUser.Phone = phone;

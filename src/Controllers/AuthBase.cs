@@ -69,7 +69,7 @@ namespace Server.Controllers
             {
                 SendError(HttpStatusCode.Unauthorized, "request failed, access key is not valid.");
             }
-            HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Expire, GAClient.DEFAULT_EXPORETIME.ToString());
+            HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Expire, GAClient.DEFAULT_EXPIRETIME.ToString());
             return client;
         }
 

@@ -18,7 +18,7 @@ namespace Server.Controllers
             ClientManagement.Add(client);
 
             HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Auth, client.ID);
-            HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Expire, GAClient.DEFAULT_EXPORETIME.ToString());
+            HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Expire, GAClient.DEFAULT_EXPIRETIME.ToString());
 
             LogManagement.Create(LogType.General, "Client Verifired", String.Format("IP: {0}, User Agent: {1}", GetUserHostAddress(), GetUserAgent()));
         }
@@ -26,7 +26,7 @@ namespace Server.Controllers
         public void Put()
         {
             VerifyClient();
-            HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Expire, GAClient.DEFAULT_EXPORETIME.ToString());
+            HttpContext.Current.Response.AddHeader(WebApiApplication.HEADER_Expire, GAClient.DEFAULT_EXPIRETIME.ToString());
         }
     }
 }

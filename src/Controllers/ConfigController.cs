@@ -15,7 +15,7 @@ namespace Server.Controllers
 	{
         public ActionResult AddEstate(string input_newestate)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_newestate != null && input_newestate.Trim().Length > 0)
@@ -32,7 +32,7 @@ namespace Server.Controllers
 
         public ActionResult DeleteEstate(string[] input_deleteestate)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_deleteestate != null && input_deleteestate.Length > 0)
@@ -50,7 +50,7 @@ namespace Server.Controllers
 
         public ActionResult AddBuilding(string input_newbuilding)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_newbuilding != null && input_newbuilding.Trim().Length > 0)
@@ -67,7 +67,7 @@ namespace Server.Controllers
 
         public ActionResult DeleteBuilding(string[] input_deletebuilding)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_deletebuilding != null && input_deletebuilding.Length > 0)
@@ -85,7 +85,7 @@ namespace Server.Controllers
 
         public ActionResult AddFloor(string input_newfloor)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_newfloor != null && input_newfloor.Trim().Length > 0)
@@ -102,7 +102,7 @@ namespace Server.Controllers
 
         public ActionResult DeleteFloor(string[] input_deletefloor)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_deletefloor != null && input_deletefloor.Length > 0)
@@ -118,7 +118,7 @@ namespace Server.Controllers
             return Index();
         }
 
-        private bool VerigyLogin()
+        private bool VerifyLogin()
         {
             if (!(Session["user"] is UserAdmin))
             {
@@ -129,7 +129,7 @@ namespace Server.Controllers
 
         public ActionResult Index()
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             ViewBag.IsLogin = true;
@@ -221,7 +221,7 @@ namespace Server.Controllers
 
         public ActionResult EditServerIP(string input_datantp)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_datantp != null && input_datantp.Trim().Length > 0)
@@ -236,7 +236,7 @@ namespace Server.Controllers
 
         public ActionResult EditSIPAccount(string input_csipserver, string input_ccallid, string input_caccount, string input_cpassword)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             if (input_csipserver != null && input_csipserver.Trim().Length > 0
@@ -260,7 +260,7 @@ namespace Server.Controllers
 
         public ActionResult Additional(SystemConfig config)
         {
-            if (!VerigyLogin())
+            if (!VerifyLogin())
                 return RedirectToAction("Index", "Home");
 
             SYSTEMCONFIG.AutoRecording = config.AutoRecording;

@@ -94,7 +94,7 @@ namespace Server.Helper
             return stringBuilder.ToString();
         }
 
-        private static byte[] strToToHexByte(string hexString)
+        private static byte[] strToHexByte(string hexString)
         {
             hexString = hexString.Replace(" ", "");
             if (hexString.Length % 2 != 0)

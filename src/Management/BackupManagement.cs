@@ -359,7 +359,7 @@ namespace Server.Management
                         {
                             var a = v[1].Split(',');
                             flat.SetEstate(a[0].Trim());
-                            flat.SetBuildinge(a[1].Trim());
+                            flat.SetBuilding(a[1].Trim());
                             flat.SetFloor(a[2].Trim());
                             flat.SetName(a[3].Trim());
                         }
@@ -521,7 +521,7 @@ namespace Server.Management
                         {
                             case DeviceType.A3:
                             case DeviceType.C3:
-                                dp.SetBuildinRTSPAddress(string.Format("rtsp://{0}:{1}@{2}:8554/ch01",
+                                dp.SetBuiltInRTSPAddress(string.Format("rtsp://{0}:{1}@{2}:8554/ch01",
                                     Uri.EscapeDataString(dp.ConfigUsername ?? ""), Uri.EscapeDataString(dp.ConfigPassword ?? ""), dp.Network.IP));
                                 break;
                         }

@@ -38,7 +38,7 @@ namespace Server.Management
             {
                 return null;
             }
-            client.Expire = DateTime.Now.AddSeconds(GAClient.DEFAULT_EXPORETIME);
+            client.Expire = DateTime.Now.AddSeconds(GAClient.DEFAULT_EXPIRETIME);
             return client;
         }
 

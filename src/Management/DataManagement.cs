@@ -24,9 +24,9 @@ namespace Server.Management
         /// returns before any field checks, so a stored object can be removed even if its fields
         /// would no longer pass.
         /// </summary>
-        public static readonly int CONSTENT_ADD = 0;
-        public static readonly int CONSTENT_UPDATE = 1;
-        public static readonly int CONSTENT_DELETE = 2;
+        public static readonly int MODE_ADD = 0;
+        public static readonly int MODE_UPDATE = 1;
+        public static readonly int MODE_DELETE = 2;
 
         /// <summary>
         /// Flats indexed three ways. By UUID. By SIP call ID. By the concatenation of estate,
@@ -45,9 +45,9 @@ namespace Server.Management
         /// The panel SIP and IP indexes, like the other SIP and IP indexes, make up one shared
         /// namespace that GetDeviceFromSIP and GetDeviceFromIP search across object types.
         /// </summary>
-        private static Dictionary<string, Server.Models.DoorPanel> doorPanellListUUID;
-        private static Dictionary<string, Server.Models.DoorPanel> doorPanellListIP;
-        private static Dictionary<string, Server.Models.DoorPanel> doorPanellListSIP;
+        private static Dictionary<string, Server.Models.DoorPanel> doorPanelListUUID;
+        private static Dictionary<string, Server.Models.DoorPanel> doorPanelListIP;
+        private static Dictionary<string, Server.Models.DoorPanel> doorPanelListSIP;
 
         private static Dictionary<string, Server.Models.IndoorMonitor> indoorMonitorListUUID;
         private static Dictionary<string, Server.Models.IndoorMonitor> indoorMonitorListIP;
@@ -58,7 +58,7 @@ namespace Server.Management
         private static Dictionary<string, Server.Models.AccessController> accessControlListUUID;
         private static Dictionary<string, Server.Models.AccessController> accessControlListIP;
         private static Dictionary<string, Server.Models.AccessController> accessControlListID;
-        private static Dictionary<string, Server.Models.AccessDoor> accessDoorlListUUID;
+        private static Dictionary<string, Server.Models.AccessDoor> accessDoorListUUID;
         private static Dictionary<string, Server.Models.AccessTime> accessTimeListUUID;
         private static Dictionary<string, Server.Models.Holiday> holidayListUUID;
 
@@ -72,7 +72,7 @@ namespace Server.Management
         /// validation and leaves the secondary indexes out of step.
         /// </summary>
         public static Dictionary<string, Server.Models.AccessController> ACCESSCONTROLS { get { return accessControlListUUID; } }
-        public static Dictionary<string, Server.Models.AccessDoor> ACCESSDOORS { get { return accessDoorlListUUID; } }
+        public static Dictionary<string, Server.Models.AccessDoor> ACCESSDOORS { get { return accessDoorListUUID; } }
         public static Dictionary<string, Server.Models.AccessTime> ACCESSTIME { get { return accessTimeListUUID; } }
         public static Dictionary<string, Server.Models.Holiday> HOLIDAYS { get { return holidayListUUID; } }
         public static Dictionary<string, Server.Models.Fob> FOBS { get { return fobListUUID; } }
@@ -82,7 +82,7 @@ namespace Server.Management
 
 
         public static Dictionary<string, Server.Models.IndoorMonitor> MONITORS { get { return indoorMonitorListUUID; } }
-        public static Dictionary<string, Server.Models.DoorPanel> DOORPANELS { get { return doorPanellListUUID; } }
+        public static Dictionary<string, Server.Models.DoorPanel> DOORPANELS { get { return doorPanelListUUID; } }
         public static Server.Models.SystemConfig SYSTEMCONFIG { get { return config; } }
 
         /// <summary>
@@ -178,14 +178,14 @@ namespace Server.Management
             messageGroupListUUID = new Dictionary<string, Server.Models.MessagingGroup>();
             messageGroupListSIP = new Dictionary<string, Server.Models.MessagingGroup>();
 
-            doorPanellListUUID = new Dictionary<string, Server.Models.DoorPanel>();
-            doorPanellListSIP = new Dictionary<string, Server.Models.DoorPanel>();
-            doorPanellListIP = new Dictionary<string, Server.Models.DoorPanel>();
+            doorPanelListUUID = new Dictionary<string, Server.Models.DoorPanel>();
+            doorPanelListSIP = new Dictionary<string, Server.Models.DoorPanel>();
+            doorPanelListIP = new Dictionary<string, Server.Models.DoorPanel>();
 
             accessControlListUUID = new Dictionary<string, Server.Models.AccessController>();
             accessControlListIP = new Dictionary<string, Server.Models.AccessController>();
             accessControlListID = new Dictionary<string, Server.Models.AccessController>();
-            accessDoorlListUUID = new Dictionary<string, Server.Models.AccessDoor>();
+            accessDoorListUUID = new Dictionary<string, Server.Models.AccessDoor>();
             fobListUUID = new Dictionary<string, Server.Models.Fob>();
             fobListID = new Dictionary<string, Server.Models.Fob>();
 
@@ -300,7 +300,7 @@ namespace Server.Management
         {
             // For an update, IsModelValid checks the incoming object but returns the stored
             // instance. The stored instance is what gets changed and re-indexed.
-            AccessController dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            AccessController dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
@@ -324,7 +324,7 @@ namespace Server.Management
 
         public static AccessController RemoveModel(AccessController model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
@@ -353,7 +353,7 @@ namespace Server.Management
         /// incoming object. For UPDATE and DELETE it is the stored instance with the same UUID.
         /// Callers treat null as a failure and throw.
         /// </summary>
-        public static AccessController IsModelValid(AccessController model, int CONSTENT = 0)
+        public static AccessController IsModelValid(AccessController model, int mode = 0)
         {
             if (model == null)
             {
@@ -370,12 +370,12 @@ namespace Server.Management
             bool bKeyExist = accessControlListUUID.ContainsKey(model.GetGUID());
             AccessController dbmodel = model;
             // Relies on UPDATE (1) and DELETE (2) being the only modes at or above 1.
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = accessControlListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -426,8 +426,8 @@ namespace Server.Management
             {
                 BaseObj usedCtrl = accessControlListID[model.DeviceID];
                 // In DELETE mode this point is never reached, because that mode returned earlier.
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && usedCtrl != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && usedCtrl != dbmodel))
                 {
                     LogManagement.Create(LogType.General, "Access controller validation failed!", String.Format("Device ID {0} is already allocated to {1}",
                             model.DeviceID, usedCtrl.ToString()));
@@ -501,8 +501,8 @@ namespace Server.Management
             BaseObj usedIP = DataManagement.GetDeviceFromIP(model.Network.IP);
             if (usedIP != null)
             {
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && usedIP != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && usedIP != dbmodel))
                 {
                     string tmpString = string.Empty;
                     switch (usedIP.GetType().Name)
@@ -617,7 +617,7 @@ namespace Server.Management
 
         public static AccessDoor UpdateModel(AccessDoor model)
         {
-            AccessDoor dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            AccessDoor dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
 
             // The controller link and the index are not re-done on update. This stays consistent
@@ -638,13 +638,13 @@ namespace Server.Management
 
         public static AccessDoor RemoveModel(AccessDoor model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
             {
                 model.RemoveTheObj();
-                accessDoorlListUUID.Remove(model.GetGUID());
+                accessDoorListUUID.Remove(model.GetGUID());
                 UnlinkModel(model);
                 LogManagement.Create(LogType.ConciergeProfile, String.Format("Access door {0} removed", model.ToString()), "", model);
                 return model;
@@ -660,7 +660,7 @@ namespace Server.Management
         /// <summary>
         /// A door needs an existing controller before anything else is checked, even for DELETE.
         /// </summary>
-        public static AccessDoor IsModelValid(AccessDoor model, int CONSTENT = 0)
+        public static AccessDoor IsModelValid(AccessDoor model, int mode = 0)
         {
             if (model == null)
             {
@@ -686,14 +686,14 @@ namespace Server.Management
                 return null;
             }
 
-            bool bKeyExist = accessDoorlListUUID.ContainsKey(model.GetGUID());
+            bool bKeyExist = accessDoorListUUID.ContainsKey(model.GetGUID());
             AccessDoor dbmodel = model;
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
-                    dbmodel = accessDoorlListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    dbmodel = accessDoorListUUID[model.GetGUID()];
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -743,7 +743,7 @@ namespace Server.Management
             if (config.GetEstateList().Contains(model.Estate) && config.GetBuildingList().Contains(model.Building))
             {
                 string uniqFlat = (model.Estate + model.Building + model.Name).ToLower();
-                foreach (AccessDoor target in accessDoorlListUUID.Values)
+                foreach (AccessDoor target in accessDoorListUUID.Values)
                 {
                     if (target != dbmodel &&
                         (target.Estate + target.Building + target.Name).ToLower().Equals(uniqFlat))
@@ -762,7 +762,7 @@ namespace Server.Management
             if (!bEstateValid) { return null; }
 
             // On add, the chosen slot must be empty on the controller.
-            if (CONSTENT == DataManagement.CONSTENT_ADD)
+            if (mode == DataManagement.MODE_ADD)
             {
                 if (model.Index.Equals("0") && accessControlListUUID[model.ControllerGUID].Door1 != null)
                 {
@@ -800,7 +800,7 @@ namespace Server.Management
         {
             // The link is made in both directions. The door points to its controller, and the
             // controller gets the door in its slot.
-            accessDoorlListUUID.Add(model.UUID, model);
+            accessDoorListUUID.Add(model.UUID, model);
             if (accessControlListUUID.ContainsKey(model.ControllerGUID))
             {
                 model.LinkController(accessControlListUUID[model.ControllerGUID]);
@@ -809,7 +809,7 @@ namespace Server.Management
         }
         private static void UnlinkModel(AccessDoor model)
         {
-            accessDoorlListUUID.Remove(model.UUID);
+            accessDoorListUUID.Remove(model.UUID);
             if (accessControlListUUID.ContainsKey(model.ControllerGUID))
             {
                 // The controller reference is cleared here. The controller's own slot is cleared
@@ -822,16 +822,16 @@ namespace Server.Management
         public static AccessDoor GetAccessDoor(string id)
         {
             if (id == null) { return null; }
-            if (accessDoorlListUUID.ContainsKey(id))
+            if (accessDoorListUUID.ContainsKey(id))
             {
-                return accessDoorlListUUID[id];
+                return accessDoorListUUID[id];
             }
             return null;
         }
 
         public static AccessDoor[] GetAccessDoor()
         {
-            return accessDoorlListUUID.Values.ToArray();
+            return accessDoorListUUID.Values.ToArray();
         }
 
         /// <summary>
@@ -841,7 +841,7 @@ namespace Server.Management
         public static AccessDoor[] GetAccessDoor(string estate, string building)
         {
             List<AccessDoor> doorlist = new List<AccessDoor>();
-            foreach (AccessDoor door in accessDoorlListUUID.Values)
+            foreach (AccessDoor door in accessDoorListUUID.Values)
             {
                 if (door.PublicAccess)
                 {
@@ -881,7 +881,7 @@ namespace Server.Management
 
         public static AccessTime UpdateModel(AccessTime model)
         {
-            AccessTime dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            AccessTime dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -899,7 +899,7 @@ namespace Server.Management
 
         public static AccessTime RemoveModel(AccessTime model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -916,7 +916,7 @@ namespace Server.Management
             }
         }
 
-        public static AccessTime IsModelValid(AccessTime model, int CONSTENT = 0)
+        public static AccessTime IsModelValid(AccessTime model, int mode = 0)
         {
             if (model == null)
             {
@@ -932,12 +932,12 @@ namespace Server.Management
 
             AccessTime dbmodel = model;
             bool bKeyExist = accessTimeListUUID.ContainsKey(model.UUID);
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = accessTimeListUUID[model.UUID];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -1004,7 +1004,7 @@ namespace Server.Management
 
         public static Holiday UpdateModel(Holiday model)
         {
-            Holiday dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            Holiday dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -1022,7 +1022,7 @@ namespace Server.Management
 
         public static Holiday RemoveModel(Holiday model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -1039,7 +1039,7 @@ namespace Server.Management
             }
         }
 
-        public static Holiday IsModelValid(Holiday model, int CONSTENT = 0)
+        public static Holiday IsModelValid(Holiday model, int mode = 0)
         {
             if (model == null)
             {
@@ -1055,12 +1055,12 @@ namespace Server.Management
 
             Holiday dbmodel = model;
             bool bKeyExist = holidayListUUID.ContainsKey(model.UUID);
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = holidayListUUID[model.UUID];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -1136,7 +1136,7 @@ namespace Server.Management
         /// </summary>
         public static Fob UpdateModel(Fob model)
         {
-            Fob dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            Fob dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -1156,7 +1156,7 @@ namespace Server.Management
 
         public static Fob RemoveModel(Fob model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -1178,7 +1178,7 @@ namespace Server.Management
         /// A fob needs a unique fob ID, an existing resident or service user, and at least one door
         /// and one access time.
         /// </summary>
-        public static Fob IsModelValid(Fob model, int CONSTENT = 0)
+        public static Fob IsModelValid(Fob model, int mode = 0)
         {
             if (model == null)
             {
@@ -1194,12 +1194,12 @@ namespace Server.Management
 
             Fob dbmodel = model;
             bool bKeyExist = fobListUUID.ContainsKey(model.UUID);
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = fobListUUID[model.UUID];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -1225,8 +1225,8 @@ namespace Server.Management
             // The fob ID must be unique. On update, the holder of the ID may be the fob itself.
             if (fobListID.ContainsKey(model.AccessID)) //Check fob is already allocated
             {
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && fobListID[model.AccessID] != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && fobListID[model.AccessID] != dbmodel))
                 {
                     LogManagement.Create(LogType.Error, "Access Fob Validation Failed!", "Fob ID already exist");
                     return null;
@@ -1343,7 +1343,7 @@ namespace Server.Management
 
         public static Server.Models.MessagingGroup UpdateModel(Server.Models.MessagingGroup model)
         {
-            Server.Models.MessagingGroup dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            Server.Models.MessagingGroup dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
@@ -1369,7 +1369,7 @@ namespace Server.Management
 
         public static Server.Models.MessagingGroup RemoveModel(Server.Models.MessagingGroup model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -1433,7 +1433,7 @@ namespace Server.Management
             messageGroupListSIP.Remove(model.GetCallNumber());
         }
 
-        public static Server.Models.MessagingGroup IsModelValid(Server.Models.MessagingGroup model, int CONSTENT = 0)
+        public static Server.Models.MessagingGroup IsModelValid(Server.Models.MessagingGroup model, int mode = 0)
         {
             if (model == null)
             {
@@ -1449,12 +1449,12 @@ namespace Server.Management
 
             bool bKeyExist = messageGroupListUUID.ContainsKey(model.GetGUID());
             Server.Models.MessagingGroup dbmodel = model;
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = messageGroupListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -1483,8 +1483,8 @@ namespace Server.Management
             {
                 string entername = basemodel.GetName().ToLower();
                 if (entername.Equals(model.GetName().ToLower()) &&
-                    (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && basemodel != dbmodel)))
+                    (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && basemodel != dbmodel)))
                 {
                     LogManagement.Create(LogType.Error, "Group validation failed!", "Group name already exist");
                     return null;
@@ -1503,8 +1503,8 @@ namespace Server.Management
                 BaseObj SIPFound = DataManagement.GetDeviceFromSIP(model.GetCallNumber());
                 if (SIPFound != null)
                 {
-                    if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && SIPFound != dbmodel))
+                    if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && SIPFound != dbmodel))
                     {
                         LogManagement.Create(LogType.Error, "Group validation failed!", String.Format("SIP account {0} is already allocated to {1}",
                             model.GetCallNumber(), SIPFound.ToString()));
@@ -1626,7 +1626,7 @@ namespace Server.Management
         /// </summary>
         public static DoorPanel UpdateModel(DoorPanel model)
         {
-            DoorPanel dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            DoorPanel dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
@@ -1648,7 +1648,7 @@ namespace Server.Management
 
         public static Server.Models.DoorPanel RemoveModel(Server.Models.DoorPanel model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -1666,7 +1666,7 @@ namespace Server.Management
             }
         }
 
-        public static Server.Models.DoorPanel IsModelValid(Server.Models.DoorPanel model, int CONSTENT = 0)
+        public static Server.Models.DoorPanel IsModelValid(Server.Models.DoorPanel model, int mode = 0)
         {
             if (model == null)
             {
@@ -1681,13 +1681,13 @@ namespace Server.Management
             }
 
             Server.Models.DoorPanel dbmodel = model;
-            bool bKeyExist = doorPanellListUUID.ContainsKey(model.GetGUID());
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            bool bKeyExist = doorPanelListUUID.ContainsKey(model.GetGUID());
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
-                    dbmodel = doorPanellListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    dbmodel = doorPanelListUUID[model.GetGUID()];
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -1779,8 +1779,8 @@ namespace Server.Management
             BaseObj ipFound = DataManagement.GetDeviceFromIP(model.Network.IP);
             if (ipFound != null)
             {
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && ipFound != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && ipFound != dbmodel))
                 {
                     string tmpString = string.Empty;
                     switch (ipFound.GetType().Name)
@@ -1832,8 +1832,8 @@ namespace Server.Management
             BaseObj sipFound = DataManagement.GetDeviceFromSIP(model.SipAccount.GetCallID());
             if (sipFound != null)
             {
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && sipFound != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && sipFound != dbmodel))
                 {
                     LogManagement.Create(LogType.Error, "Entrance panel validation failed!", String.Format("SIP account {0} is already allocated to {1}",
                         model.SipAccount.GetCallID(), sipFound.ToString()));
@@ -1848,7 +1848,7 @@ namespace Server.Management
             // judged afterwards. Case is ignored. For example, "EstA"+"Bld1"+"Main" matches
             // "esta"+"bld1"+"MAIN".
             string uniqBuilding = (model.GetEstate() + model.GetBuilding() + model.DeviceName).ToLower();
-            foreach (Server.Models.DoorPanel target in doorPanellListUUID.Values)
+            foreach (Server.Models.DoorPanel target in doorPanelListUUID.Values)
             {
                 if ((target.GetEstate() + target.GetBuilding() + target.DeviceName).ToLower().Equals(uniqBuilding))
                 {
@@ -1859,8 +1859,8 @@ namespace Server.Management
 
             if (existingDevice != null)
             {
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && existingDevice != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && existingDevice != dbmodel))
                 {
                     LogManagement.Create(LogType.Error, "Entrance panel validation failed!", "Device with the exact Estate, Building and Name already exist");
                     return null;
@@ -1876,16 +1876,16 @@ namespace Server.Management
         /// </summary>
         private static void LinkModel(Server.Models.DoorPanel model)
         {
-            doorPanellListUUID.Add(model.UUID, model);
-            if (model.SipAccount != null && !String.IsNullOrWhiteSpace(model.SipAccount.GetCallID()) && !doorPanellListSIP.ContainsKey(model.SipAccount.GetCallID())) { doorPanellListSIP.Add(model.SipAccount.GetCallID(), model); }
-            if (model.Network != null && !String.IsNullOrWhiteSpace(model.Network.IP) && !doorPanellListIP.ContainsKey(model.Network.GetIP())) { doorPanellListIP.Add(model.Network.GetIP(), model); }
+            doorPanelListUUID.Add(model.UUID, model);
+            if (model.SipAccount != null && !String.IsNullOrWhiteSpace(model.SipAccount.GetCallID()) && !doorPanelListSIP.ContainsKey(model.SipAccount.GetCallID())) { doorPanelListSIP.Add(model.SipAccount.GetCallID(), model); }
+            if (model.Network != null && !String.IsNullOrWhiteSpace(model.Network.IP) && !doorPanelListIP.ContainsKey(model.Network.GetIP())) { doorPanelListIP.Add(model.Network.GetIP(), model); }
         }
 
         private static void UnlinkModel(Server.Models.DoorPanel model)
         {
-            doorPanellListUUID.Remove(model.UUID);
-            if (model.SipAccount != null && !String.IsNullOrWhiteSpace(model.SipAccount.GetCallID()) && doorPanellListSIP.ContainsKey(model.SipAccount.GetCallID())) { doorPanellListSIP.Remove(model.SipAccount.GetCallID()); }
-            if (model.Network != null && !String.IsNullOrWhiteSpace(model.Network.GetIP()) && doorPanellListIP.ContainsKey(model.Network.GetIP())) { doorPanellListIP.Remove(model.Network.GetIP()); }
+            doorPanelListUUID.Remove(model.UUID);
+            if (model.SipAccount != null && !String.IsNullOrWhiteSpace(model.SipAccount.GetCallID()) && doorPanelListSIP.ContainsKey(model.SipAccount.GetCallID())) { doorPanelListSIP.Remove(model.SipAccount.GetCallID()); }
+            if (model.Network != null && !String.IsNullOrWhiteSpace(model.Network.GetIP()) && doorPanelListIP.ContainsKey(model.Network.GetIP())) { doorPanelListIP.Remove(model.Network.GetIP()); }
         }
 
         /// <summary>
@@ -1894,7 +1894,7 @@ namespace Server.Management
         public static ICollection<DoorPanel> GetDoorPanel(string estate, string building)
         {
             List<DoorPanel> outdoorlist = new List<DoorPanel>();
-            foreach (DoorPanel outdoorpanel in doorPanellListUUID.Values)
+            foreach (DoorPanel outdoorpanel in doorPanelListUUID.Values)
             {
                 if(outdoorpanel.IsCommunityArea()) { outdoorlist.Add(outdoorpanel); continue; }
                 if (estate != null && !outdoorpanel.GetEstate().Equals(estate)) { continue; }
@@ -1906,14 +1906,14 @@ namespace Server.Management
         }
 
         public static Dictionary<String, DoorPanel> GetDoorPanel()
-        { return doorPanellListUUID; }
+        { return doorPanelListUUID; }
 
         public static DoorPanel GetDoorPanel(string id)
         {
             if (id == null) { return null; }
-            if (doorPanellListUUID.ContainsKey(id))
+            if (doorPanelListUUID.ContainsKey(id))
             {
-                return doorPanellListUUID[id];
+                return doorPanelListUUID[id];
             }
             return null;
         }
@@ -1962,7 +1962,7 @@ namespace Server.Management
 
         public static Flat UpdateModel(Flat model)
         {
-            Flat dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            Flat dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
@@ -2042,7 +2042,7 @@ namespace Server.Management
         /// </summary>
         public static Flat RemoveModel(Flat model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
 
             try
@@ -2103,7 +2103,7 @@ namespace Server.Management
         /// building, floor and name are required and must be in the config lists. An optional SIP
         /// account must be complete and unique. The full location is unique without regard to case.
         /// </summary>
-        public static Flat IsModelValid(Flat model, int CONSTENT = 0)
+        public static Flat IsModelValid(Flat model, int mode = 0)
         {
             if (model == null)
             {
@@ -2119,12 +2119,12 @@ namespace Server.Management
 
             bool bKeyExist = flatListUUID.ContainsKey(model.GetGUID());
             Flat dbmodel = model;
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = flatListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -2158,8 +2158,8 @@ namespace Server.Management
                 if (flatListDoorEntry.ContainsKey(entry))
                 { // Check to see if the DoorID is already in use
                     Flat DEUsedFlat = flatListDoorEntry[entry];
-                    if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                        (CONSTENT == DataManagement.CONSTENT_UPDATE && DEUsedFlat != dbmodel))
+                    if (mode == DataManagement.MODE_ADD ||
+                        (mode == DataManagement.MODE_UPDATE && DEUsedFlat != dbmodel))
                     {
                         LogManagement.Create(LogType.Error, "Location validation failed!", String.Format("Door entry id {0} is already allocated to {1}",
                             model.GetDoorEntryID(), DEUsedFlat.ToString()));
@@ -2221,8 +2221,8 @@ namespace Server.Management
                 BaseObj found = DataManagement.GetDeviceFromSIP(model.SipAccount.GetCallID());
                 if (found != null)
                 {
-                    if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && found != dbmodel))
+                    if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && found != dbmodel))
                     {
                         LogManagement.Create(LogType.Error, "Location validation failed!", String.Format("SIP account {0} is already allocated to {1}",
                             model.SipAccount.GetCallID(), found.ToString()));
@@ -2368,7 +2368,7 @@ namespace Server.Management
 
         public static UserService UpdateModel(UserService model)
         {
-            UserService dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            UserService dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -2386,7 +2386,7 @@ namespace Server.Management
 
         public static UserService RemoveModel(UserService model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
 
             // The record is deleted before its fob. If removing the fob throws, the person is
@@ -2409,7 +2409,7 @@ namespace Server.Management
         }
 
 
-        public static UserService IsModelValid(UserService model, int CONSTENT = 0)
+        public static UserService IsModelValid(UserService model, int mode = 0)
         {
             if (model == null)
             {
@@ -2425,12 +2425,12 @@ namespace Server.Management
 
             UserService dbmodel = model;
             bool bKeyExist = serviceListUUID.ContainsKey(model.GetGUID());
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = serviceListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -2548,7 +2548,7 @@ namespace Server.Management
         {
             // UserResident.UpdateTheObj keeps the stored FlatGUID, so an update never moves the
             // resident and its flat link stays as it is.
-            UserResident dbmodel = IsModelValid(model, DataManagement.CONSTENT_UPDATE);
+            UserResident dbmodel = IsModelValid(model, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -2570,7 +2570,7 @@ namespace Server.Management
         /// </summary>
         public static UserResident RemoveModel(UserResident model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -2620,7 +2620,7 @@ namespace Server.Management
         /// <summary>
         /// A resident must point to a flat already in the register and needs a first and last name.
         /// </summary>
-        public static UserResident IsModelValid(UserResident model, int CONSTENT = 0)
+        public static UserResident IsModelValid(UserResident model, int mode = 0)
         {
             if (model == null)
             {
@@ -2636,12 +2636,12 @@ namespace Server.Management
 
             UserResident dbmodel = model;
             bool bKeyExist = residentListUUID.ContainsKey(model.GetGUID());
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = residentListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -2761,7 +2761,7 @@ namespace Server.Management
 
         public static IndoorMonitor UpdateModel(IndoorMonitor monitor)
         {
-            IndoorMonitor dbmodel = IsModelValid(monitor, DataManagement.CONSTENT_UPDATE);
+            IndoorMonitor dbmodel = IsModelValid(monitor, DataManagement.MODE_UPDATE);
             if (dbmodel == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -2782,7 +2782,7 @@ namespace Server.Management
 
         public static IndoorMonitor RemoveModel(IndoorMonitor model)
         {
-            model = IsModelValid(model, DataManagement.CONSTENT_DELETE);
+            model = IsModelValid(model, DataManagement.MODE_DELETE);
             if (model == null) { throw new Exception("Request failed, object validation failed!"); }
             try
             {
@@ -2840,7 +2840,7 @@ namespace Server.Management
         /// Monitors need an existing flat and full IPv4 network settings, NTP included. Their IP
         /// must be unused by any monitor, panel or controller.
         /// </summary>
-        public static IndoorMonitor IsModelValid(IndoorMonitor model, int CONSTENT = 0)
+        public static IndoorMonitor IsModelValid(IndoorMonitor model, int mode = 0)
         {
             if (model == null)
             {
@@ -2856,12 +2856,12 @@ namespace Server.Management
 
             IndoorMonitor dbmodel = model;
             bool bKeyExist = indoorMonitorListUUID.ContainsKey(model.GetGUID());
-            if (CONSTENT >= DataManagement.CONSTENT_UPDATE)
+            if (mode >= DataManagement.MODE_UPDATE)
             {
                 if (bKeyExist)
                 {
                     dbmodel = indoorMonitorListUUID[model.GetGUID()];
-                    if (CONSTENT == DataManagement.CONSTENT_DELETE) { return dbmodel; }
+                    if (mode == DataManagement.MODE_DELETE) { return dbmodel; }
                 }
                 else
                 {
@@ -2923,8 +2923,8 @@ namespace Server.Management
             BaseObj found = DataManagement.GetDeviceFromIP(model.Network.IP);
             if (found != null)
             {
-                if (CONSTENT == DataManagement.CONSTENT_ADD ||
-                    (CONSTENT == DataManagement.CONSTENT_UPDATE && found != dbmodel))
+                if (mode == DataManagement.MODE_ADD ||
+                    (mode == DataManagement.MODE_UPDATE && found != dbmodel))
                 {
                     string tmpString = string.Empty;
                     string type = found.GetType().Name;
@@ -3082,7 +3082,7 @@ namespace Server.Management
         {
             if (SIPCallID == null) { return null; }
             if (flatListSIP.ContainsKey(SIPCallID)) { return flatListSIP[SIPCallID]; }
-            if (doorPanellListSIP.ContainsKey(SIPCallID)) { return doorPanellListSIP[SIPCallID]; }
+            if (doorPanelListSIP.ContainsKey(SIPCallID)) { return doorPanelListSIP[SIPCallID]; }
             if (messageGroupListSIP.ContainsKey(SIPCallID)) { return messageGroupListSIP[SIPCallID]; }
             if (config.GetConciergeSIPAccount().GetCallID().Equals(SIPCallID)) { return config; }
             return null;
@@ -3095,7 +3095,7 @@ namespace Server.Management
         {
             if (IP == null) { return null; }
             if (indoorMonitorListIP.ContainsKey(IP)) { return indoorMonitorListIP[IP]; }
-            if (doorPanellListIP.ContainsKey(IP)) { return doorPanellListIP[IP]; }
+            if (doorPanelListIP.ContainsKey(IP)) { return doorPanelListIP[IP]; }
             if (accessControlListIP.ContainsKey(IP)) { return accessControlListIP[IP]; }
             return null;
         }

@@ -11,7 +11,7 @@ namespace Server.Management
         /// <summary>
         /// Seconds a client stays registered after its last verified call.
         /// </summary>
-        public static readonly int DEFAULT_EXPORETIME = 600;
+        public static readonly int DEFAULT_EXPIRETIME = 600;
 
         public string ID { get; set; }
         public string Host { get; set; }
@@ -24,7 +24,7 @@ namespace Server.Management
         public GAClient()
         {
             ID = Guid.NewGuid().ToString("N");
-            Expire = DateTime.Now.AddSeconds(DEFAULT_EXPORETIME);
+            Expire = DateTime.Now.AddSeconds(DEFAULT_EXPIRETIME);
         }
     }
 }

@@ -165,12 +165,12 @@ namespace Server.Models
             RTSP = value;
         }
 
-        public void SetBuildinRTSPAddress(string value)
+        public void SetBuiltInRTSPAddress(string value)
         {
             RTSP = value;
         }
 
-        public string GetBuildinRTSPAddress()
+        public string GetBuiltInRTSPAddress()
         {
             return RTSP;
         }

@@ -114,7 +114,7 @@ namespace Server.Models
             Estate = value;
         }
 
-        public void SetBuildinge(string value)
+        public void SetBuilding(string value)
         {
             Building = value;
         }

@@ -57,7 +57,7 @@ namespace Server.Models
 
         public UserAdmin() : base() { }
 
-        public void SetUsernamPassword(string username, string password)
+        public void SetUsernamePassword(string username, string password)
         {
             Username = username;
             Password = password;
@@ -102,7 +102,7 @@ namespace Server.Models
         }
 
         /// <summary>
-        /// SetUsernamPassword must be called first, since null credentials make the HMAC throw.
+        /// SetUsernamePassword must be called first, since null credentials make the HMAC throw.
         /// </summary>
         public override void CreateTheObj()
         {

@@ -167,7 +167,7 @@ namespace Server.Models
             return Birth;
         }
 
-        public void SetBrithDay(DateTime value)
+        public void SetBirthDay(DateTime value)
         {
             Birth = value;
         }
