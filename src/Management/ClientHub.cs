@@ -52,7 +52,7 @@ namespace Server.Management
                     {
                         //客户端ID
                         client.ConnectionID = Context.ConnectionId;
-                        client.SingleRTransport = transport.ToUpper();
+                        client.SignalRTransport = transport.ToUpper();
                         //客户端上线这个值更新
                         ++client.ConnectCount;
                         client.ClientType = clientType;

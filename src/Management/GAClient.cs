@@ -16,7 +16,7 @@ namespace Server.Management
         public string ID { get; set; }
         public string Host { get; set; }
         public string ConnectionID { get; set; }
-        public string SingleRTransport { get; set; }
+        public string SignalRTransport { get; set; }
         public int ConnectCount { get; set; }
         public string ClientType { get; set; }
         public DateTime Expire { get; set; }
