@@ -38,35 +38,35 @@ namespace Server.Areas
 
         public ActionResult Index()
         {
-            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return RedirectToAction("Index", "Home");
             ViewBag.SystemConfig = DataManagement.SYSTEMCONFIG;
             return View();
         }
 
         public ActionResult Sample()
         {
-            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return RedirectToAction("Index", "Home");
             // The embedded template text is encoded with the server's default code page, the same
             // encoding that Export uses.
-            return (ActionResult)File(global::System.Text.Encoding.Default.GetBytes(global::Server.Properties.Resources.ConciergeConfig), "text/plain", "GA Concierge Template.txt");
+            return File(System.Text.Encoding.Default.GetBytes(global::Server.Properties.Resources.ConciergeConfig), "text/plain", "GA Concierge Template.txt");
         }
 
         public ActionResult Export()
         {
-            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Data Export Request", user.ToString(), user);
             string text = BackupManagement.Export();
             string text2 = "C:\\inetpub\\autop\\Export\\";
-            if (!global::System.IO.Directory.Exists(text2))
+            if (!System.IO.Directory.Exists(text2))
             {
-                global::System.IO.Directory.CreateDirectory(text2);
+                System.IO.Directory.CreateDirectory(text2);
             }
             // The second-resolution timestamp keeps file names unique across requests, except when
             // two requests arrive within the same second, in which case the second overwrites the
             // first.
-            string text3 = "GA Concierge " + global::System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
-            using (global::System.IO.StreamWriter streamWriter = new global::System.IO.StreamWriter(text2 + text3, false, global::System.Text.Encoding.Default))
+            string text3 = "GA Concierge " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
+            using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(text2 + text3, false, System.Text.Encoding.Default))
             {
                 streamWriter.Write(text);
                 streamWriter.Flush();
@@ -77,7 +77,7 @@ namespace Server.Areas
 
         public ActionResult Import(HttpPostedFileBase file, bool check_remove)
         {
-            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Data Import Request", user.ToString(), user);
             if (file != null && file.ContentLength > 0)
@@ -86,11 +86,11 @@ namespace Server.Areas
                 // written anywhere here.
                 BackupManagement.Export();
                 string text = "C:\\inetpub\\autop\\Import\\";
-                if (!global::System.IO.Directory.Exists(text))
+                if (!System.IO.Directory.Exists(text))
                 {
-                    global::System.IO.Directory.CreateDirectory(text);
+                    System.IO.Directory.CreateDirectory(text);
                 }
-                string text2 = "GA Concierge " + global::System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
+                string text2 = "GA Concierge " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
                 file.SaveAs(text + text2);
                 try
                 {
@@ -109,8 +109,7 @@ namespace Server.Areas
 
         public ActionResult ImportResidentData(HttpPostedFileBase file, bool check_remove)
         {
-            bool check_Remove = check_remove;
-            if (!VerifyLogin()) return (ActionResult)RedirectToAction("Index", "Home");
+            if (!VerifyLogin()) return RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Resident Data Import Request", user.ToString(), user);
             if (file != null && file.ContentLength > 0)
@@ -119,11 +118,11 @@ namespace Server.Areas
                 // is not written anywhere here.
                 BackupManagement.Export();
                 string folder = "C:\\inetpub\\autop\\Import\\";
-                if (!global::System.IO.Directory.Exists(folder))
+                if (!System.IO.Directory.Exists(folder))
                 {
-                    global::System.IO.Directory.CreateDirectory(folder);
+                    System.IO.Directory.CreateDirectory(folder);
                 }
-                string fileName = "GA Resident " + global::System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".xlsx";
+                string fileName = "GA Resident " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".xlsx";
                 file.SaveAs(folder + fileName);
                 Microsoft.Office.Interop.Excel.Application application;
                 Microsoft.Office.Interop.Excel.Workbook workbook = (application = new Microsoft.Office.Interop.Excel.Application()).Workbooks.Open(folder + fileName);
@@ -244,11 +243,11 @@ namespace Server.Areas
                         IEnumerable<Flat> flats = from x in DataManagement.GetFlat(apartment, floor, null, null)
                                                   where x.Name.Equals(_flat)
                                                   select x;
-                        IEnumerable<UserResident> residents = (check_Remove ? new UserResident[0] : DataManagement.GetResidents()).Concat(newUsers);
+                        IEnumerable<UserResident> residents = (check_remove ? new UserResident[0] : DataManagement.GetResidents()).Concat(newUsers);
                         // A row is treated as a known resident when its full-name text equals the
                         // ToString of a resident that stays or of one taken earlier from the same
                         // file, so the comparison is exact and case-sensitive.
-                        bool flag = System.Linq.Enumerable.Cast<UserResident>(residents).ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
+                        bool flag = residents.ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
                         if (!flag && flats.Count() > 0)
                         {
                             UserResident newUser = BaseObj.NewInstance<UserResident>();
@@ -267,7 +266,7 @@ namespace Server.Areas
                             newUsers.Add(newUser);
                         }
                     }
-                    if (check_Remove)
+                    if (check_remove)
                     {
                         DataManagement.truncate(resident);
                     }

@@ -77,15 +77,14 @@ namespace Server.Controllers
             {
                 control.InputStateNormal = true;
             }
-            control.OutputAlarmState = ((control.STATUS & 4) == 4) ? true : false;
-            control.OutputAlarmState = ((control.STATUS & 4) == 4) ? true : false;
-            control.OutputRelayAState = ((control.STATUS & 64) == 64) ? true : false;
-            control.OutputRelayBState = ((control.STATUS & 128) == 128) ? true : false;
+            control.OutputAlarmState = (control.STATUS & 4) == 4;
+            control.OutputRelayAState = (control.STATUS & 64) == 64;
+            control.OutputRelayBState = (control.STATUS & 128) == 128;
             ClientManagement.NotifyMsgUpdate(control);
             if (control.Door1 != null)
             {
-                control.Door1.DoorStatus = ((control.STATUS & 1) == 1) ? true : false;
-                control.Door1.LockStatus = ((control.STATUS & 16) == 16) ? true : false;
+                control.Door1.DoorStatus = (control.STATUS & 1) == 1;
+                control.Door1.LockStatus = (control.STATUS & 16) == 16;
                 if (!control.Door1.DoorStatus && control.Door1.LongRelease == true)
                 {
                     control.Door1.LongRelease = false;
@@ -94,8 +93,8 @@ namespace Server.Controllers
             }
             if (control.Door2 != null)
             {
-                control.Door2.DoorStatus = ((control.STATUS & 2) == 2) ? true : false;
-                control.Door2.LockStatus = ((control.STATUS & 32) == 32) ? true : false;
+                control.Door2.DoorStatus = (control.STATUS & 2) == 2;
+                control.Door2.LockStatus = (control.STATUS & 32) == 32;
                 if (!control.Door2.DoorStatus && control.Door2.LongRelease == true)
                 {
                     control.Door2.LongRelease = false;

@@ -50,11 +50,11 @@ namespace Server.Controllers
         public void Patch([FromBody] MonitorActionDetail action)
         {
             VerifyClient();
-            if (action.Key != 0)
+            if (action.Key != KEYS.None)
             {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(this.MonitorKeyActionWork), action);
             }
-            if (action.Function != 0)
+            if (action.Function != ActionFunction.None)
             {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(this.MonitorFunctionActionWork), action);
             }

@@ -9,7 +9,7 @@ namespace Server.Controllers
 {
     public class UserAdminController : AuthBase
     {
-        public new UserAdmin Get()
+        public UserAdmin Get()
         {
             VerifyOnetimeCode();
 

@@ -510,8 +510,8 @@ namespace Server.Management
                         // An indoor monitor is reported by its flat, because the monitor has no
                         // name of its own here.
                         case "IndoorMonitor": tmpString = ((IndoorMonitor)usedIP).GetFlat().ToString(); break;
-                        case "DoorPanel": tmpString = ((DoorPanel)usedIP).ToString(); break;
-                        case "AccessController": tmpString = ((AccessController)usedIP).ToString(); break;
+                        case "DoorPanel": tmpString = usedIP.ToString(); break;
+                        case "AccessController": tmpString = usedIP.ToString(); break;
                         default: tmpString = "Unkonwn Device"; break;
                     }
 
@@ -1787,9 +1787,9 @@ namespace Server.Management
                     {
                         case "IndoorMonitor": tmpString = ((IndoorMonitor)ipFound).GetFlat().ToString();
                             break;
-                        case "DoorPanel": tmpString = ((DoorPanel)ipFound).ToString();
+                        case "DoorPanel": tmpString = ipFound.ToString();
                             break;
-                        case "AccessController": tmpString = ((AccessController)ipFound).ToString();
+                        case "AccessController": tmpString = ipFound.ToString();
                             break;
                         default: tmpString = "Unkonwn Device";
                             break;
@@ -2945,9 +2945,9 @@ namespace Server.Management
                                 }
                             }
                             break;
-                        case "DoorPanel": tmpString = ((DoorPanel)found).ToString();
+                        case "DoorPanel": tmpString = found.ToString();
                             break;
-                        case "AccessController": tmpString = ((AccessController)found).ToString();
+                        case "AccessController": tmpString = found.ToString();
                             break;
                         default: tmpString = "Unkonwn Device";
                             break;

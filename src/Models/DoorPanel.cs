@@ -113,7 +113,7 @@ namespace Server.Models
 
         public DoorPanel() { }
 
-        public new static System.Collections.Generic.Dictionary<string, DoorPanel> Retrieve()
+        public static System.Collections.Generic.Dictionary<string, DoorPanel> Retrieve()
         {
             return SQLSelect<DoorPanel>();
         }
@@ -264,7 +264,7 @@ namespace Server.Models
                 return;
             }
 
-            bool ForceFlush = strForceFlush.Equals("1") ? true : false;
+            bool ForceFlush = strForceFlush.Equals("1");
 
             // Nothing is sent when the panel does not answer.
             if (!PingCommand(null))

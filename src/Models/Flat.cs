@@ -64,7 +64,7 @@ namespace Server.Models
 
         public Flat() { }
 
-        public new static System.Collections.Generic.Dictionary<string, Flat> Retrieve()
+        public static System.Collections.Generic.Dictionary<string, Flat> Retrieve()
         {
             return SQLSelect<Flat>();
         }

@@ -74,7 +74,7 @@ namespace Server.Models
 
         public Fob() { }
 
-        public new static System.Collections.Generic.Dictionary<string, Fob> Retrieve()
+        public static System.Collections.Generic.Dictionary<string, Fob> Retrieve()
         {
             return SQLSelect<Fob>();
         }
