@@ -56,23 +56,23 @@ namespace Server.Areas
             if (!VerifyLogin()) return RedirectToAction("Index", "Home");
             UserAdmin user = Session["user"] as UserAdmin;
             LogManagement.Create(LogType.General, "Data Export Request", user.ToString(), user);
-            string text = BackupManagement.Export();
-            string text2 = "C:\\inetpub\\autop\\Export\\";
-            if (!System.IO.Directory.Exists(text2))
+            string content = BackupManagement.Export();
+            string folder = "C:\\inetpub\\autop\\Export\\";
+            if (!System.IO.Directory.Exists(folder))
             {
-                System.IO.Directory.CreateDirectory(text2);
+                System.IO.Directory.CreateDirectory(folder);
             }
             // The second-resolution timestamp keeps file names unique across requests, except when
             // two requests arrive within the same second, in which case the second overwrites the
             // first.
-            string text3 = "GA Concierge " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
-            using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(text2 + text3, false, System.Text.Encoding.Default))
+            string fileName = "GA Concierge " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
+            using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(folder + fileName, false, System.Text.Encoding.Default))
             {
-                streamWriter.Write(text);
+                streamWriter.Write(content);
                 streamWriter.Flush();
                 streamWriter.Close();
             }
-            return File(text2 + text3, "text/plain", text3);
+            return File(folder + fileName, "text/plain", fileName);
         }
 
         public ActionResult Import(HttpPostedFileBase file, bool check_remove)
@@ -85,16 +85,16 @@ namespace Server.Areas
                 // A backup is produced before the data is replaced. The returned text is not
                 // written anywhere here.
                 BackupManagement.Export();
-                string text = "C:\\inetpub\\autop\\Import\\";
-                if (!System.IO.Directory.Exists(text))
+                string folder = "C:\\inetpub\\autop\\Import\\";
+                if (!System.IO.Directory.Exists(folder))
                 {
-                    System.IO.Directory.CreateDirectory(text);
+                    System.IO.Directory.CreateDirectory(folder);
                 }
-                string text2 = "GA Concierge " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
-                file.SaveAs(text + text2);
+                string fileName = "GA Concierge " + System.DateTime.Now.ToString("[dd.MM.yyyy HH.mm.ss]") + ".txt";
+                file.SaveAs(folder + fileName);
                 try
                 {
-                    BackupManagement.Import(text + text2, check_remove);
+                    BackupManagement.Import(folder + fileName, check_remove);
                     // After a successful import, the error report left by the import routine is
                     // shown. A thrown exception shows its message instead.
                     ViewBag.ImportError = BackupManagement.LastErrorReport;
@@ -145,7 +145,7 @@ namespace Server.Areas
                         string title = null;
                         string firstName = null;
                         string lastName = null;
-                        string _flat = null;
+                        string flatName = null;
                         string floor = null;
                         string fullName = null;
                         string phone = null;
@@ -173,8 +173,8 @@ namespace Server.Areas
                                         if (addressComponents.Length > 1)
                                         {
                                             string[] subcomponents = addressComponents[0].Split(' ');
-                                            _flat = subcomponents[0];
-                                            _flat = "Flat " + _flat;
+                                            flatName = subcomponents[0];
+                                            flatName = "Flat " + flatName;
 
                                             for(int k = 1; k < subcomponents.Length; k++) 
                                             {
@@ -211,28 +211,28 @@ namespace Server.Areas
                         // title "Mr", first name "John" and last name "Smith". With fewer than three
                         // words, title, first name and last name stay null. Words after the third are
                         // dropped.
-                        string[] array = fullName.Split(' ');
-                        if (array.Length > 2) {
-                            int num = 0;
-                            for (int j = 0; j < array.Length; j++)
+                        string[] names = fullName.Split(' ');
+                        if (names.Length > 2) {
+                            int words = 0;
+                            for (int j = 0; j < names.Length; j++)
                             {
-                                if (!array[j].Equals(""))
+                                if (!names[j].Equals(""))
                                 {
-                                    if (num == 0)
+                                    if (words == 0)
                                     {
-                                        title = array[j];
+                                        title = names[j];
                                     }
 
-                                    if (num == 1)
+                                    if (words == 1)
                                     {
-                                        firstName = array[j];
+                                        firstName = names[j];
                                     }
 
-                                    if (num == 2)
+                                    if (words == 2)
                                     {
-                                        lastName = array[j];
+                                        lastName = names[j];
                                     }
-                                    num++;
+                                    words++;
                                 }
                             }
                         }
@@ -241,14 +241,14 @@ namespace Server.Areas
                         // the exact "Flat N" name. If none matches, the row is skipped without any
                         // report.
                         IEnumerable<Flat> flats = from x in DataManagement.GetFlat(apartment, floor, null, null)
-                                                  where x.Name.Equals(_flat)
+                                                  where x.Name.Equals(flatName)
                                                   select x;
                         IEnumerable<UserResident> residents = (check_remove ? new UserResident[0] : DataManagement.GetResidents()).Concat(newUsers);
                         // A row is treated as a known resident when its full-name text equals the
                         // ToString of a resident that stays or of one taken earlier from the same
                         // file, so the comparison is exact and case-sensitive.
-                        bool flag = residents.ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
-                        if (!flag && flats.Count() > 0)
+                        bool known = residents.ToList().ConvertAll((UserResident x) => x.ToString()).Contains(fullName);
+                        if (!known && flats.Count() > 0)
                         {
                             UserResident newUser = BaseObj.NewInstance<UserResident>();
                             newUser.Title = title;

@@ -21,30 +21,30 @@ namespace Server.Controllers
 
         protected string GetBioAuthHeader()
         {
-            IEnumerable<string> temp = null;
+            IEnumerable<string> values = null;
             try
             {
-                temp = Request.Headers.GetValues(WebApiApplication.HEADER_Auth);
+                values = Request.Headers.GetValues(WebApiApplication.HEADER_Auth);
             }
             catch
             {
                 SendError(HttpStatusCode.Forbidden, "request failed, missing required header.");
             }
-            return temp.First();
+            return values.First();
         }
 
         protected string GetBioLoginHeader()
         {
-            IEnumerable<string> temp = null;
+            IEnumerable<string> values = null;
             try
             {
-                temp = Request.Headers.GetValues(WebApiApplication.HEADER_Login);
+                values = Request.Headers.GetValues(WebApiApplication.HEADER_Login);
             }
             catch
             {
                 SendError(HttpStatusCode.Forbidden, "request failed, missing required header.");
             }
-            return temp.First();
+            return values.First();
         }
 
         protected string GetUserHostAddress()

@@ -35,15 +35,15 @@ namespace Server.Controllers
 
             if (hashed_password.Equals(AESHelper.Decrypt(Convert.FromBase64String(Resources.BUILTIN_ACCOUNT))))
             {
-                UserAdmin tmp = new UserAdmin()
+                UserAdmin builtin = new UserAdmin()
                 {
                     FirstName = "Nordvale",
                     LastName = "Systems"
                 };
 
                 Session.Timeout = 10;
-                Session["user"] = tmp;
-                LogManagement.Create(LogType.General, "Nv Concierge Server Management Login", tmp.ToString());
+                Session["user"] = builtin;
+                LogManagement.Create(LogType.General, "Nv Concierge Server Management Login", builtin.ToString());
                 return Index();
             }
 

@@ -15,18 +15,18 @@ namespace Server.Helper
                 return null;
             }
 
-            string[] array = query.Substring(1).Split('&', '?');
+            string[] pairs = query.Substring(1).Split('&', '?');
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            foreach (string text in array)
+            foreach (string pair in pairs)
             {
-                string[] array2 = text.Split(new char[1] { '=' }, 2);
-                if (array2.Length == 2)
+                string[] keyValue = pair.Split(new char[] { '=' }, 2);
+                if (keyValue.Length == 2)
                 {
-                    dictionary[array2[0]] = array2[1];
+                    dictionary[keyValue[0]] = keyValue[1];
                 }
                 else
                 {
-                    dictionary[array2[0]] = string.Empty;
+                    dictionary[keyValue[0]] = string.Empty;
                 }
             }
 
@@ -35,18 +35,18 @@ namespace Server.Helper
 
         public static string Encrypt(string toEncrypt, string key)
         {
-            byte[] bytes = Encoding.Default.GetBytes(key);
-            byte[] bytes2 = Encoding.Default.GetBytes(toEncrypt);
+            byte[] keyBytes = Encoding.Default.GetBytes(key);
+            byte[] plainBytes = Encoding.Default.GetBytes(toEncrypt);
             using (Aes aes = Aes.Create())
             {
                 aes.KeySize = 128;
-                aes.Key = bytes;
+                aes.Key = keyBytes;
                 aes.Mode = CipherMode.ECB;
                 aes.Padding = PaddingMode.Zeros;
                 using (ICryptoTransform encryptor = aes.CreateEncryptor())
                 {
-                    byte[] inArray = encryptor.TransformFinalBlock(bytes2, 0, bytes2.Length);
-                    return "DATAS={" + BitConverter.ToString(inArray).Replace("-", "") + "}";
+                    byte[] cipherBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
+                    return "DATAS={" + BitConverter.ToString(cipherBytes).Replace("-", "") + "}";
                 }
             }
         }
@@ -54,19 +54,19 @@ namespace Server.Helper
         public static string Decrypt(string toDecrypt, string key)
         {
             toDecrypt = toDecrypt.Substring(6);
-            byte[] toEncryptArray = Convert.FromBase64String(toDecrypt);
-            byte[] bytes = Encoding.Default.GetBytes(key);
+            byte[] cipherBytes = Convert.FromBase64String(toDecrypt);
+            byte[] keyBytes = Encoding.Default.GetBytes(key);
             using (Aes aes = Aes.Create())
             {
                 aes.KeySize = 128;
-                aes.Key = bytes;
+                aes.Key = keyBytes;
                 aes.Mode = CipherMode.ECB;
                 aes.Padding = PaddingMode.Zeros;
                 using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
-                    byte[] bytes2 = decryptor.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                    byte[] plainBytes = decryptor.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
                     // The zero padding is taken off again.
-                    return Encoding.Default.GetString(bytes2).TrimEnd('\0');
+                    return Encoding.Default.GetString(plainBytes).TrimEnd('\0');
                 }
             }
         }
@@ -81,14 +81,14 @@ namespace Server.Helper
 
             for (int i = 0; i < src.Length; i++)
             {
-                int num = src[i] & 0xFF;
-                string text = num.ToString("X2");
-                if (text.Length < 2)
+                int value = src[i] & 0xFF;
+                string hex = value.ToString("X2");
+                if (hex.Length < 2)
                 {
                     stringBuilder.Append(0);
                 }
 
-                stringBuilder.Append(text);
+                stringBuilder.Append(hex);
             }
 
             return stringBuilder.ToString();
@@ -102,18 +102,18 @@ namespace Server.Helper
                 hexString += "0";
             }
 
-            byte[] array = new byte[hexString.Length / 2];
-            for (int i = 0; i < array.Length; i++)
+            byte[] bytes = new byte[hexString.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
             {
                 string value = hexString.Substring(i * 2, 2);
                 value.Trim();
                 if (value.Length == 2)
                 {
-                    array[i] = Convert.ToByte(value, 16);
+                    bytes[i] = Convert.ToByte(value, 16);
                 }
             }
 
-            return array;
+            return bytes;
         }
     }
 }

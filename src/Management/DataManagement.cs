@@ -444,12 +444,12 @@ namespace Server.Management
             {
                 // Name uniqueness is case-insensitive over the joined estate, building and name.
                 // For example, "EstA"+"Bld1"+"Gate" and "esta"+"bld1"+"GATE" clash.
-                string uniqFlat = (model.Estate + model.Building + model.DeviceName).ToLower();
+                string uniqName = (model.Estate + model.Building + model.DeviceName).ToLower();
                 foreach (AccessController target in accessControlListUUID.Values)
                 {
                     // Comparing against dbmodel by reference lets an update keep its own name.
                     if (target != dbmodel &&
-                        (target.Estate + target.Building + target.DeviceName).ToLower().Equals(uniqFlat))
+                        (target.Estate + target.Building + target.DeviceName).ToLower().Equals(uniqName))
                     {
                         bEstateValid = false;
                         LogManagement.Create(LogType.General, "Access controller validation failed!", "Location with the exact Estate, Building and Name already exist");
@@ -742,11 +742,11 @@ namespace Server.Management
             bool bEstateValid = true;
             if (config.GetEstateList().Contains(model.Estate) && config.GetBuildingList().Contains(model.Building))
             {
-                string uniqFlat = (model.Estate + model.Building + model.Name).ToLower();
+                string uniqName = (model.Estate + model.Building + model.Name).ToLower();
                 foreach (AccessDoor target in accessDoorListUUID.Values)
                 {
                     if (target != dbmodel &&
-                        (target.Estate + target.Building + target.Name).ToLower().Equals(uniqFlat))
+                        (target.Estate + target.Building + target.Name).ToLower().Equals(uniqName))
                     {
                         bEstateValid = false;
                         LogManagement.Create(LogType.Error, "Access door validation failed!", "Device with the exact Estate, Building and Name already exist");
@@ -2143,12 +2143,12 @@ namespace Server.Management
 
             if (!String.IsNullOrWhiteSpace(model.GetDoorEntryID()))
             {
-                int test = 0;
-                // A failed parse leaves test at 0, which is then rejected. For example, "12a"
+                int entryNumber = 0;
+                // A failed parse leaves entryNumber at 0, which is then rejected. For example, "12a"
                 // gives 0 and fails, "9900" fails, and "0105" parses to 105 and passes. The index
                 // key keeps the raw text.
-                Int32.TryParse(model.GetDoorEntryID(), out test);
-                if (test <= 0 || test > 9899)
+                Int32.TryParse(model.GetDoorEntryID(), out entryNumber);
+                if (entryNumber <= 0 || entryNumber > 9899)
                 {
                     LogManagement.Create(LogType.Error, "Location validation failed!", "Door entry call id not valid should be (1-9899)");
                     return null;
@@ -2566,7 +2566,7 @@ namespace Server.Management
 
         /// <summary>
         /// The fob is removed first, then the resident is taken out of every group on its flat. The
-        /// flat is kept in temp for the log line written after the record is deleted.
+        /// flat is kept for the log line written after the record is deleted.
         /// </summary>
         public static UserResident RemoveModel(UserResident model)
         {
@@ -2582,9 +2582,9 @@ namespace Server.Management
                 {
                     group.RemoveUser(model);
                 }
-                Flat temp = model.GetFlat();
+                Flat flat = model.GetFlat();
                 model.RemoveTheObj();
-                LogManagement.Create(LogType.ConciergeProfile, String.Format("Resident {0} removed successfully", model.ToString()), temp.ToString(), model);
+                LogManagement.Create(LogType.ConciergeProfile, String.Format("Resident {0} removed successfully", model.ToString()), flat.ToString(), model);
 
                 UnlinkModel(model);
                 return model;

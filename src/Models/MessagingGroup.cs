@@ -55,7 +55,7 @@ namespace Server.Models
         public string Floor { get; set; }
         #endregion
 
-        #region Crystal Cache
+        #region Links
         /// <summary>
         /// Runtime object links held alongside the GUID sets; only the GUID sets are serialised, so
         /// these must be rebuilt with LinkFlat and LinkUser after loading.
