@@ -171,8 +171,8 @@ namespace Server.Controllers
                     LogManagement.Create(LogType.ConciergeProfile, String.Format("Door Panel {0}@{1} Bootup Completed", panel.type, panel.Network.IP), panel.ToString(), monitor);
                 } else if (monitor.GetType() == typeof(IndoorMonitor))
                 {
-                    IndoorMonitor innerm = monitor as IndoorMonitor;
-                    LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} Bootup Completed", monitor.type, monitor.Network.IP), innerm.GetFlat().ToString(), monitor);
+                    IndoorMonitor indoor = monitor as IndoorMonitor;
+                    LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} Bootup Completed", monitor.type, monitor.Network.IP), indoor.GetFlat().ToString(), monitor);
                 }
             }
             catch (Exception)
@@ -207,8 +207,8 @@ namespace Server.Controllers
                 }
                 else if (monitor.GetType() == typeof(IndoorMonitor))
                 {
-                    IndoorMonitor innerm = monitor as IndoorMonitor;
-                    LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} Device SIP Registered", monitor.type, monitor.Network.IP), innerm.GetFlat().ToString(), monitor);
+                    IndoorMonitor indoor = monitor as IndoorMonitor;
+                    LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} Device SIP Registered", monitor.type, monitor.Network.IP), indoor.GetFlat().ToString(), monitor);
                 }
             }
             catch (Exception)
@@ -247,9 +247,9 @@ namespace Server.Controllers
                     }
                     else if (monitor.GetType() == typeof(IndoorMonitor))
                     {
-                        IndoorMonitor innerm = monitor as IndoorMonitor;
-                        innerm.GetFlat().PushSIPAccount();
-                        LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} Device SIP Unregistered, Error Count: {2}", monitor.type, monitor.Network.IP, monitor.PushWhenUnregisterdetected), innerm.GetFlat().ToString(), monitor);
+                        IndoorMonitor indoor = monitor as IndoorMonitor;
+                        indoor.GetFlat().PushSIPAccount();
+                        LogManagement.Create(LogType.ConciergeProfile, String.Format("Indoor Monitor {0}@{1} Device SIP Unregistered, Error Count: {2}", monitor.type, monitor.Network.IP, monitor.PushWhenUnregisterdetected), indoor.GetFlat().ToString(), monitor);
                     }
                 }
             }

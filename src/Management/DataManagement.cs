@@ -2490,13 +2490,13 @@ namespace Server.Management
         /// <summary>
         /// Returns the live value collection.
         /// </summary>
-        public static ICollection<UserService> GetServicePersonal()
+        public static ICollection<UserService> GetServicePersonnel()
         {
 
             return serviceListUUID.Values;
         }
 
-        public static ICollection<UserService> GetServicePersonal(string search)
+        public static ICollection<UserService> GetServicePersonnel(string search)
         {
             // A blank search returns the live collection. Otherwise matching ignores case on
             // names, vehicle registration, note, email, job title and job description. Age and fob
